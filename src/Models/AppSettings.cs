@@ -96,4 +96,55 @@ namespace FolderSpaceDetective.Models
             LowSizeMb = Math.Clamp(LowSizeMb, 0, MediumSizeMb);
         }
     }
+
+    public enum IndexRefreshInterval
+    {
+        Never,
+        Every6Hours,
+        Every12Hours,
+        Daily,
+        Weekly
+    }
+
+    public enum SizeColorMode
+    {
+        PercentOfLargest,
+        SizeMb
+    }
+
+    public enum DefaultFolderView
+    {
+        CurrentFolder,
+        AllDescendants
+    }
+
+    /// <summary>
+    /// Hotkey defaults stay in step with QuickAccessSettingsWindow.
+    /// </summary>
+    public sealed class AppSettings
+    {
+        public List<IndexedFolderSettings> IndexedFolders { get; set; } = new();
+        public List<string> ExcludedFolders { get; set; } = new();
+        public bool ExcludeWindowsRecycleBin { get; set; } = true;
+        public bool UseSavedIndexes { get; set; } = true;
+        public bool BackgroundIndexRefreshEnabled { get; set; } = true;
+        public bool SizeColoringEnabled { get; set; }
+        public SizeColorRules SizeColorRules { get; set; } = new();
+        public DefaultFolderView DefaultFolderView { get; set; } = DefaultFolderView.CurrentFolder;
+        public Dictionary<string, bool> GridColumnVisibility { get; set; } = new();
+        public bool CloseToTray { get; set; }
+        public bool StartWithWindowsMinimized { get; set; }
+        public bool GlobalSearchHotkeyEnabled { get; set; }
+        public string GlobalSearchHotkey { get; set; } = "Ctrl+Alt+F";
+        public string CycleViewHotkey { get; set; } = "Ctrl+Shift+V";
+        public string CycleTypeHotkey { get; set; } = "Ctrl+Shift+T";
+        public string ToggleRuleMatchesHotkey { get; set; } = "Ctrl+R";
+        public string RevealSelectedHotkey { get; set; } = "Enter";
+        public string OpenSelectedHotkey { get; set; } = "Ctrl+Enter";
+        public string FocusPathHotkey { get; set; } = "Ctrl+L";
+        public string FocusFindHotkey { get; set; } = "Ctrl+F";
+        public string FocusGridHotkey { get; set; } = "Ctrl+G";
+        public string GoUpHotkey { get; set; } = "Alt+Up";
+        public string OpenFolderInFsdHotkey { get; set; } = "Shift+Enter";
+    }
 }

@@ -32,3 +32,11 @@ public sealed record CleanupGuidance(CleanupGuidanceLevel Level, string Label, s
         _ => "Protected — " + Label
     };
 }
+
+public enum CleanupGuidanceLevel
+{
+    UsuallySafe,
+    ReviewFirst,
+    Managed,
+    Protected
+}
