@@ -24,8 +24,33 @@ public sealed class MutableIndexRoot
 public sealed class IndexStore
 {
     public IndexStore(string? directory = null) { }
-    public static string NormalizePath(string path) => throw new NotImplementedException();
-    public static bool IsSameOrParent(string parent, string path) => throw new NotImplementedException();
+    /// <summary>
+    /// A full path without trailing separators, except that a volume root keeps its own ("C:\\").
+    /// Throws on a path that is not valid.
+    /// </summary>
+    public static string NormalizePath(string path)
+    {
+        string full = Path.GetFullPath(path.Trim().Trim('"'));
+        string? root = Path.GetPathRoot(full);
+        string trimmed = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+        return !string.IsNullOrEmpty(root) && trimmed.Length < root.Length ? root : trimmed;
+    }
+
+    /// <summary>
+    /// True when path is parent or lies below it, by whole segments and ignoring case.
+    /// </summary>
+    public static bool IsSameOrParent(string parent, string path)
+    {
+        string normalizedParent = NormalizePath(parent);
+        string normalizedPath = NormalizePath(path);
+        if (string.Equals(normalizedParent, normalizedPath, StringComparison.OrdinalIgnoreCase))
+        {
+            return true;
+        }
+
+        string prefix = Path.EndsInDirectorySeparator(normalizedParent) ? normalizedParent : normalizedParent + Path.DirectorySeparatorChar;
+        return normalizedPath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+    }
     public bool Exists(string rootPath) => throw new NotImplementedException();
     public Task<IndexFile?> LoadHeaderAsync(string rootPath, CancellationToken cancellationToken = default) => throw new NotImplementedException();
     public Task SaveAsync(ScanNode root, CancellationToken cancellationToken = default) => throw new NotImplementedException();
