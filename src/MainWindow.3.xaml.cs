@@ -335,7 +335,7 @@ public partial class MainWindow : Window
         Action<bool>? onCompleteness = null)
     {
         var byPath = new Dictionary<string, ScanNode>(StringComparer.OrdinalIgnoreCase);
-        AmbiguousResultSelection? pickSelection = SearchQueryMatcher.GetPickSelection(query);
+        SearchQueryMatcher.SearchPickSelection? pickSelection = SearchQueryMatcher.GetPickSelection(query);
         bool perNameGrouping = pickSelection is not null
             && SearchQueryMatcher.UsesPerNameGrouping(query);
         // Compile the rules once and reuse them for every root and row.
@@ -345,7 +345,7 @@ public partial class MainWindow : Window
         // With no exclusions and the recycle bin allowed, pass no filter at all.
         Func<ScanNode, bool>? candidateFilter = exclusions.Count == 0 && !excludeRecycleBin
             ? null
-            : node => !PathExclusionService.IsExcluded(node.FullPath, exclusions)
+            : node => !PathExclusionService.IsExcluded(node.FullPath, exclusions, excludeWindowsRecycleBin: false)
                       && (!excludeRecycleBin || !PathExclusionService.IsInWindowsRecycleBin(node.FullPath));
 
         var enabledFolders = _settings.IndexedFolders
@@ -355,42 +355,15 @@ public partial class MainWindow : Window
         // Do not query roots one at a time. A slow drive must not delay fast
         // roots. Query at most two roots at once; fan-in remains complete at the end.
         using var rootSearchGate = new SemaphoreSlim(2, 2);
-        var tasks = enabledFolders.Select(async (folder, folderIndex) =>
+        // Each root runs through ar/lw: its saved catalogue and, where ready, the fast NTFS
+        // catalogue, merged by QuickSearchResultMerge; early fast rows go to onEarlyPathResults.
+        var rootSearch = new ar
         {
-            // WaitAsync sits outside the try, so a wait cancelled here throws without calling
-            // Release on a slot it never took.
-            await rootSearchGate.WaitAsync(cancellationToken);
-            try
-            {
-                IndexFile? header = await _indexStore.LoadHeaderAsync(folder.Path);
-                // A root that is not Ready contributes no rows and marks the whole search
-                // incomplete.
-                if (header is null || header.State != IndexState.Ready)
-                {
-                    // The scan worker owns repair and automatically rebuilds
-                    // an existing older catalog. A live UI must not pop up repair
-                    // dialogs while the user is searching.
-                    return (folderIndex, (IReadOnlyList<ScanNode>?)null, false);
-                }
-
-                var results = await _indexStore.SearchCatalogAsync(
-                    folder.Path,
-                    header,
-                    _rules,
-                    _settings.ExcludedFolders,
-                    query,
-                    cancellationToken,
-                    excludeRecycleBin,
-                    matchRule,
-                    maxResults,
-                    candidateFilter);
-                return (folderIndex, (IReadOnlyList<ScanNode>?)results, true);
-            }
-            finally
-            {
-                rootSearchGate.Release();
-            }
-        });
+            acp = this, query = query, pickSelection = pickSelection, onEarlyPathResults = onEarlyPathResults,
+            maxResults = maxResults, candidateFilter = candidateFilter, cancellationToken = cancellationToken,
+            rootSearchGate = rootSearchGate, matchRule = matchRule, excludeRecycleBin = excludeRecycleBin
+        };
+        var tasks = enabledFolders.Select(rootSearch.SearchRootAsync);
 
         var roots = await Task.WhenAll(tasks);
         cancellationToken.ThrowIfCancellationRequested();

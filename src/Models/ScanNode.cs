@@ -58,8 +58,12 @@ namespace FolderSpaceDetective.Models
             }
         }
 
+        /// <summary>
+        /// Rows without sizes (HasSizeMetadata false) are classed by path only, so their zero
+        /// counts are not taken for an empty folder.
+        /// </summary>
         [JsonIgnore]
-        public string CleanupGuidanceDisplay => CleanupGuidanceService.Classify(this).Display;
+        public string CleanupGuidanceDisplay => (HasSizeMetadata ? CleanupGuidanceService.Classify(this) : CleanupGuidanceService.Classify(FullPath, IsDirectory)).Display;
 
         [JsonIgnore]
         public string DisplaySize => FileSizeFormatter.Format(SizeBytes);

@@ -14,6 +14,10 @@ public static class CommercialConfig
     public const string CheckoutUrl =
         "https://shop.example/checkout/buy/00000000-0000-0000-0000-000000000000";
 
+    // Base address of the licence server's validate call. The environment variable
+    // FSD_LICENSE_SERVER_URL points it elsewhere, e.g. at the stand-in in stubs/LicenseServer.
+    public const string LicenseServerUrl = "https://shop.example";
+
     // Flip before rebuilding+re-signing the pinned Production binary.
     // Bundles are not interchangeable between test and live payment modes.
     public const bool IsTestMode = false;

@@ -161,6 +161,8 @@ public static class PathExclusionService
         }
     }
 
+    public static bool IsInWindowsRecycleBin(string path) => ContainsRecycleBinSegment(path);
+
     private static bool ContainsRecycleBinSegment(string path)
     {
         // Only a whole segment matches. "C:\$Recycle.Bin\x" is excluded, "C:\$Recycle.Bin.old" is
