@@ -101,7 +101,7 @@ public partial class MainWindow
         // Search text typed before the snapshot arrived is applied again now that the items exist.
         if (!string.IsNullOrWhiteSpace(SearchTextBox.Text))
         {
-            ScheduleSearchFilter(addToHistory: true, true);
+            ScheduleSearchFilter(immediate: true, true);
         }
     }
 
@@ -166,7 +166,7 @@ public partial class MainWindow
         if (status.Edition == LicenseEdition.Pro || status.NeedsOnlineValidation)
         {
             // Not awaited, so license validation never delays the first scan.
-            ValidateLicenseInBackgroundAsync();
+            _ = ValidateLicenseInBackgroundAsync();
         }
 
         // The initial folder scan runs first; live monitoring and the remaining background work start after it.
@@ -679,7 +679,7 @@ public partial class MainWindow
 
         if (!string.IsNullOrWhiteSpace(SearchTextBox.Text))
         {
-            ScheduleSearchFilter(addToHistory: true, true);
+            ScheduleSearchFilter(immediate: true, true);
         }
     }
 
@@ -737,11 +737,11 @@ public partial class MainWindow
             if (_current is null && !_allIndexedMode && !string.IsNullOrWhiteSpace(SearchTextBox.Text))
             {
                 EnterAllIndexedSearchModeAsync();
-                ScheduleSearchFilter(addToHistory: true, true);
+                ScheduleSearchFilter(immediate: true, true);
                 return;
             }
 
-            ScheduleSearchFilter(addToHistory: string.IsNullOrWhiteSpace(SearchTextBox.Text), true);
+            ScheduleSearchFilter(immediate: string.IsNullOrWhiteSpace(SearchTextBox.Text), true);
             return;
         }
 

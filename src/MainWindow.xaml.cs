@@ -175,7 +175,7 @@ public partial class MainWindow : Window
     {
         // Each time the window is activated, the visible Quick Search rows are re-checked with a
         // forced refresh.
-        await VerifyActiveQuickSearchRowsExistAsync(forceRefresh: true);
+        await VerifyActiveQuickSearchRowsExistAsync(forceFullScan: true);
     }
 
     private void MainWindow_Closing(object? sender, CancelEventArgs e)
@@ -492,11 +492,11 @@ public partial class MainWindow : Window
         // from a previous scope remain.
         _viewItems = Array.Empty<ScanNode>();
         _baseView = CreateFilteredView(new List<ScanNode>());
-        SetActiveView(_baseView, rootForStatus: 0, itemsScannedForStatus: 0);
+        SetActiveView(_baseView, knownCount: 0, knownLargestBytes: 0);
         ApplyQuickSearchSummaryFromIndexMetadata();
         StatusText.Text = "Quick Search ready — type to search all indexed locations.";
         if (!string.IsNullOrWhiteSpace(SearchTextBox.Text))
-            ScheduleSearchFilter(immediate: true, selectFirstResult: true);
+            ScheduleSearchFilter(immediate: true, showSearchingStatus: true);
         return Task.CompletedTask;
     }
 

@@ -144,13 +144,14 @@ public sealed class FolderSpaceLicenseManager
     private DateTime EffectiveNow() => DateTime.UtcNow > _state.LastSeenUtc ? DateTime.UtcNow : _state.LastSeenUtc;
 
     /// <summary>
-    /// Periods are counted in whole elapsed days. A time stamp later than now only comes from an
-    /// edited file and counts as expired.
+    /// Periods are counted in whole elapsed days. A stamp later than now only comes from an edited
+    /// file and counts as expired; a trial start more than a day ahead of the real clock too.
     /// </summary>
     private LicenseStatus Evaluate(string? message)
     {
         var now = EffectiveNow();
-        int trialDaysLeft = _state.TrialStartedUtc > now ? 0
+        var latest = DateTime.UtcNow.AddDays(1) < now ? DateTime.UtcNow.AddDays(1) : now;
+        int trialDaysLeft = _state.TrialStartedUtc > latest ? 0
             : Math.Clamp(CommercialConfig.TrialLengthDays - (int)(now - _state.TrialStartedUtc).TotalDays, 0, CommercialConfig.TrialLengthDays);
         bool hasKey = !string.IsNullOrWhiteSpace(_state.LicenseKey);
         int? validatedDaysAgo = _state.LastValidatedUtc is { } validated && validated <= now &&

@@ -98,8 +98,17 @@ public sealed class IndexLiveMonitorService : IDisposable
                 }
 
                 var monitor = new RootMonitor(this, root, settings, options, mutable);
+                try
+                {
+                    monitor.Start();
+                }
+                catch (Exception ex) when (ex is IOException or ArgumentException or UnauthorizedAccessException or PlatformNotSupportedException)
+                {
+                    monitor.Stop();
+                    StatusChanged?.Invoke(this, new LiveIndexMonitorStatusEventArgs(root, "Live monitoring could not start: " + ex.Message, IsError: true, AutoRepairNow: false));
+                    continue;
+                }
                 lock (_monitors) _monitors[root] = monitor;
-                monitor.Start();
             }
         }
         finally
@@ -181,6 +190,8 @@ public sealed class IndexLiveMonitorService : IDisposable
                 if (Directory.Exists(path)) return none;
                 lock (gate) return tree.Delete(path);
             }
+            // The scanner names a scan root by its full path; inside the tree it is a child.
+            subtree.Name = Path.GetFileName(path);
             lock (gate) return tree.ReconcileDirectorySubtree(subtree, options.Rules);
         }
 
