@@ -394,7 +394,7 @@ public partial class MainWindow : Window
         _liveMonitorRefreshes.Add(scope.normalized);
         repair.stopwatch.Start();
         var redraw = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        redraw.Tick += repair.aeg;
+        redraw.Tick += (sender, args) => repair.aeg(sender!, args);
         redraw.Start();
         try
         {
@@ -428,7 +428,6 @@ public partial class MainWindow : Window
         {
             Volatile.Write(ref repair.scanStage, 0);
             redraw.Stop();
-            redraw.Tick -= repair.aeg;
             _liveMonitorRefreshes.Remove(scope.normalized);
             _backgroundIndexGate.Release();
             UpdateFastSearchHealth();
