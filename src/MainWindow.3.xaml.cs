@@ -361,7 +361,7 @@ public partial class MainWindow : Window
         {
             acp = this, query = query, pickSelection = pickSelection, onEarlyPathResults = onEarlyPathResults,
             maxResults = maxResults, candidateFilter = candidateFilter, cancellationToken = cancellationToken,
-            rootSearchGate = rootSearchGate, matchRule = matchRule, excludeRecycleBin = excludeRecycleBin
+            rootSearchGate = rootSearchGate
         };
         var tasks = enabledFolders.Select(rootSearch.SearchRootAsync);
 

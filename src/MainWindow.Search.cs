@@ -212,8 +212,6 @@ public partial class MainWindow : Window
         public Func<ScanNode, bool>? candidateFilter;
         public CancellationToken cancellationToken;
         public SemaphoreSlim rootSearchGate = null!;
-        public Func<ScanNode, string?> matchRule = null!;
-        public bool excludeRecycleBin;
 
         /// <summary>FastNtfsIndex calls this on a pool thread; the rows go to the UI thread.</summary>
         internal void acs(IReadOnlyList<ScanNode> rows)

@@ -282,17 +282,7 @@ public partial class MainWindow : Window {
                 // On cancellation the delay throws, so the catalog search never starts.
                 await Task.Delay(350, search.cancellationToken);
             }
-            IndexFile? header = await search.acp._indexStore.LoadHeaderAsync(folder.Path);
-            // A root that is not Ready contributes no saved rows and marks the whole search
-            // incomplete.
-            if (header is null || header.State != IndexState.Ready)
-            {
-                // The scan worker owns repair and automatically rebuilds
-                // an existing older catalog. A live UI must not pop up repair
-                // dialogs while the user is searching.
-                return null;
-            }
-            return await search.acp._indexStore.SearchCatalogAsync(folder.Path, header, search.acp._rules, search.acp._settings.ExcludedFolders, search.query, search.cancellationToken, search.excludeRecycleBin, search.matchRule, search.maxResults, search.candidateFilter);
+            return await search.acp._indexStore.SearchCatalogAsync(folder.Path, search.query, search.cancellationToken, search.maxResults, false, search.candidateFilter, null);
         }
     }
 

@@ -129,12 +129,7 @@ public sealed class IndexStore
     public async Task SaveAsync(ScanNode root, CancellationToken cancellationToken = default)
     {
         string key = NormalizePath(root.FullPath);
-        var cached = _mutableRoots.TryGetValue(key, out var found) && ReferenceEquals(found.Root, root) ? found : null;
-        var catalog = _catalogs.GetOrAdd(key, _ => new Catalog());
-        long generation;
-        lock (catalog.Gate) generation = catalog.Generation;
-        List<(ScanNode Node, int Parent)> rows;
-        lock (cached?.Gate ?? new object()) rows = Snapshot(root);
+        var (cached, catalog, generation, rows) = Capture(key, root);
         var savedUtc = DateTime.UtcNow;
         await WriteAsync(IndexPath(key), IndexMagic, key, savedUtc, rows, cancellationToken);
         await WriteAsync(CatalogPath(key), CatalogMagic, key, savedUtc, rows, cancellationToken);
@@ -249,15 +244,25 @@ public sealed class IndexStore
         return catalog is null ? null : new SearchCatalogLoadResult(Effective(catalog), catalog.SavedUtc);
     }
 
-    public async Task SaveSearchCatalogAsync(ScanNode root, DateTime savedUtc, CancellationToken cancellationToken = default)
+    /// <summary>
+    /// The cached mutable root that root is (if any), the root's catalogue with its generation
+    /// before the copy, and the copied rows.
+    /// </summary>
+    private (MutableIndexRoot? Cached, Catalog Catalog, long Generation, List<(ScanNode Node, int Parent)> Rows) Capture(string key, ScanNode root)
     {
-        string key = NormalizePath(root.FullPath);
         var cached = _mutableRoots.TryGetValue(key, out var found) && ReferenceEquals(found.Root, root) ? found : null;
         var catalog = _catalogs.GetOrAdd(key, _ => new Catalog());
         long generation;
         lock (catalog.Gate) generation = catalog.Generation;
         List<(ScanNode Node, int Parent)> rows;
         lock (cached?.Gate ?? new object()) rows = Snapshot(root);
+        return (cached, catalog, generation, rows);
+    }
+
+    public async Task SaveSearchCatalogAsync(ScanNode root, DateTime savedUtc, CancellationToken cancellationToken = default)
+    {
+        string key = NormalizePath(root.FullPath);
+        var (cached, catalog, generation, rows) = Capture(key, root);
         await WriteAsync(CatalogPath(key), CatalogMagic, key, savedUtc, rows, cancellationToken);
         SetCatalog(catalog, rows, savedUtc, generation);
     }
@@ -267,8 +272,17 @@ public sealed class IndexStore
     /// maxResults rows in catalogue order; with pick: the candidates SearchResultPicker needs for
     /// the final choice across roots. matchRule, when given, sets each row's rule match.
     /// </summary>
-    public Task<IReadOnlyList<ScanNode>?> SearchCatalogAsync(string rootPath, string query, CancellationToken cancellationToken, int maxResults, bool excludeWindowsRecycleBin, Func<ScanNode, bool>? candidateFilter, Func<ScanNode, string?>? matchRule)
-        => SearchAsync(rootPath, query, cancellationToken, maxResults, Array.Empty<string>(), excludeWindowsRecycleBin, candidateFilter, matchRule);
+    /// <summary>
+    /// The per-root search of Quick Search: a root whose index is not Ready answers null, as with
+    /// the header check of the other form; exclusions come in through candidateFilter.
+    /// </summary>
+    public async Task<IReadOnlyList<ScanNode>?> SearchCatalogAsync(string rootPath, string query, CancellationToken cancellationToken, int maxResults, bool excludeWindowsRecycleBin, Func<ScanNode, bool>? candidateFilter, Func<ScanNode, string?>? matchRule)
+    {
+        IndexFile? header = await LoadHeaderAsync(rootPath, cancellationToken);
+        return header?.State != IndexState.Ready
+            ? null
+            : await SearchAsync(rootPath, query, cancellationToken, maxResults, Array.Empty<string>(), excludeWindowsRecycleBin, candidateFilter, matchRule);
+    }
 
     public Task<IReadOnlyList<ScanNode>?> SearchCatalogAsync(string rootPath, IndexFile header, IReadOnlyCollection<CleanupRule> rules, IEnumerable<string>? excludedFolders, string query, CancellationToken cancellationToken, bool excludeWindowsRecycleBin, Func<ScanNode, string?> matchRule, int maxResults, Func<ScanNode, bool>? candidateFilter)
         => header.State != IndexState.Ready

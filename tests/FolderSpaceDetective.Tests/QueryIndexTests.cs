@@ -98,6 +98,7 @@ public sealed class QueryIndexTests : IDisposable
 
         Assert.Equal(IndexState.Stale, header!.State);
         Assert.Null(await fresh.SearchCatalogAsync(Root1, header, Array.Empty<CleanupRule>(), null, "report", default, false, _ => null, 100, null));
+        Assert.Null(await fresh.SearchCatalogAsync(Root1, "report", default, 100, false, null, null));
         Assert.Null(await fresh.LoadSearchCatalogAsync(Root1));
         Assert.NotNull(await fresh.GetMutableRootAsync(Root1));
     }
