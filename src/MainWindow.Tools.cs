@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         })
         .ToArray();
 
-    private void ExcludedFoldersMenuItem_Click(object sender, RoutedEventArgs e)
+    private async void ExcludedFoldersMenuItem_Click(object sender, RoutedEventArgs e)
     {
         var dialog = new ExcludedFoldersWindow(_settings) { Owner = this };
         if (dialog.ShowDialog() != true)
@@ -45,6 +45,8 @@ public partial class MainWindow : Window
         }
 
         StatusText.Text = "Excluded folders saved.";
+        // The live monitor takes the new exclusions too.
+        await ConfigureLiveIndexMonitoringAsync();
     }
 
     private void QuickAccessSettingsMenuItem_Click(object sender, RoutedEventArgs e)
