@@ -174,8 +174,7 @@ public sealed class FolderSpaceLicenseManager
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-            File.WriteAllText(_path, JsonSerializer.Serialize(_state, new JsonSerializerOptions { WriteIndented = true }));
+            JsonFile.Write(_path, _state, new JsonSerializerOptions { WriteIndented = true });
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

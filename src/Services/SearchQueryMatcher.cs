@@ -70,7 +70,8 @@ public static class SearchQueryMatcher
             .SelectMany(x => FolderPathQueryMatcher.SplitSegments(x.Value))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
-        return prefixes.Count is > 0 and <= 63 ? prefixes : null;
+        // A drive segment ("C:") is no record name, so the lookup could never match it.
+        return prefixes.Count is > 0 and <= 63 && !prefixes.Any(x => x.EndsWith(':')) ? prefixes : null;
     }
 
     /// <summary>

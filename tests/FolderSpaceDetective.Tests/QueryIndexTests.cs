@@ -248,6 +248,7 @@ public sealed class QueryIndexTests : IDisposable
     [InlineData("!.pd", false, true, false, false, false, true, null)]
     [InlineData("\\pro src/ma .cs", false, false, true, true, true, true, "pro,src,ma")]
     [InlineData("\\pro", false, false, true, false, true, false, "pro")]
+    [InlineData("C:\\Users", false, false, true, false, true, false, null)]
     [InlineData("path=docs", false, false, false, false, true, false, null)]
     [InlineData("content=x report", false, false, false, false, true, true, null)]
     [InlineData("report pick:latest", false, false, false, false, false, true, null)]
