@@ -144,6 +144,8 @@ public partial class MainWindow
 
     private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
     {
+        // The constructor showed the tray icon for a window not yet shown.
+        UpdateTrayIconVisibility();
         ConstrainInitialWindowToCurrentWorkArea();
         ApplyResponsiveGridColumnLayout();
         ApplyBackgroundIndexTimerState();

@@ -40,7 +40,7 @@ public partial class MainWindow : Window
             ? "No indexed locations. Add one under Tools > Indexing & Background Scanning."
             : string.Join("\n", roots.Select(root =>
                 root + ": " + _fastNtfsIndex.DescribeStatus(root)
-                + (TryNormalizePath(root) is { } key && _liveMonitorMessages.TryGetValue(key, out var message) ? " Live: " + message : string.Empty)));
+                + (IndexStore.TryNormalizePath(root) is { } key && _liveMonitorMessages.TryGetValue(key, out var message) ? " Live: " + message : string.Empty)));
     }
 
     /// <summary>
@@ -48,20 +48,8 @@ public partial class MainWindow : Window
     /// </summary>
     private static bool HasFastCatalogue(string path)
     {
-        var root = TryNormalizePath(path) is { } normalized ? Path.GetPathRoot(normalized) : null;
+        var root = IndexStore.TryNormalizePath(path) is { } normalized ? Path.GetPathRoot(normalized) : null;
         return root is { Length: 3 } && root[1] == ':';
-    }
-
-    private static string? TryNormalizePath(string path)
-    {
-        try
-        {
-            return IndexStore.NormalizePath(path);
-        }
-        catch
-        {
-            return null;
-        }
     }
 
     /// <summary>
@@ -155,7 +143,7 @@ public partial class MainWindow : Window
         if (_exitRequested)
             return;
 
-        _liveMonitorMessages[TryNormalizePath(e.RootPath) ?? e.RootPath] = e.Message;
+        _liveMonitorMessages[IndexStore.TryNormalizePath(e.RootPath) ?? e.RootPath] = e.Message;
         ShowIndexMaintenanceStatus(e.RootPath + ": " + e.Message);
         UpdateFastSearchHealth();
     }
@@ -213,31 +201,19 @@ public partial class MainWindow : Window
     {
         foreach (var prefix in batch.DeletedPrefixes)
         {
-            foreach (var path in _liveIndexUpserts.Keys.Where(path => IsSameOrBelow(prefix, path)).ToList())
+            foreach (var path in _liveIndexUpserts.Keys.Where(path => IndexStore.IsSameOrParent(prefix, path)).ToList())
                 _liveIndexUpserts.Remove(path);
-            _liveIndexDeletedPrefixes.RemoveWhere(old => IsSameOrBelow(prefix, old));
+            _liveIndexDeletedPrefixes.RemoveWhere(old => IndexStore.IsSameOrParent(prefix, old));
             _liveIndexDeletedPrefixes.Add(prefix);
         }
 
         foreach (var node in batch.Upserts)
         {
             _liveIndexUpserts[node.FullPath] = node;
-            _liveIndexDeletedPrefixes.RemoveWhere(prefix => IsSameOrBelow(prefix, node.FullPath));
+            _liveIndexDeletedPrefixes.RemoveWhere(prefix => IndexStore.IsSameOrParent(prefix, node.FullPath));
         }
 
         return _liveIndexUpserts.Count + _liveIndexDeletedPrefixes.Count <= MaxLegacyLiveOverlayPaths;
-    }
-
-    private static bool IsSameOrBelow(string parent, string path)
-    {
-        try
-        {
-            return IndexStore.IsSameOrParent(parent, path);
-        }
-        catch
-        {
-            return false;
-        }
     }
 
     private void QueueLiveCurrentViewRefresh(LiveIndexUiBatch batch)
@@ -297,14 +273,12 @@ public partial class MainWindow : Window
         var current = _current;
         try
         {
-            var cached = await _indexStore.TrySnapshotCachedPathAsync(current.FullPath, _settings.IndexedFolders, ViewCombo.SelectedIndex == 1);
+            var view = await IndexMaintenancePolicy.ReloadViewFromIndexAsync(_indexStore, _settings, _licenseManager, _rules, _root?.FullPath ?? current.FullPath, current.FullPath);
             // Dropped when the user moved on, started a scan or entered Quick Search meanwhile.
-            if (cached is null || _exitRequested || _allIndexedMode || _isForegroundScanning || !ReferenceEquals(_current, current))
+            if (view is null || _exitRequested || _allIndexedMode || _isForegroundScanning || !ReferenceEquals(_current, current))
                 return;
 
-            RuleMatcher.Apply(cached.Root, _rules);
-            _root = cached.Root;
-            _current = cached.Root;
+            (_root, _current) = view.Value;
             ShowCurrentNode();
             UpdateSummary();
             ShowIndexMaintenanceStatus($"Folder updated with {changes:N0} live change(s).");
@@ -334,7 +308,7 @@ public partial class MainWindow : Window
         if (_exitRequested)
             return;
 
-        _pendingAutomaticIndexRepairs[TryNormalizePath(rootPath) ?? rootPath] = reason;
+        _pendingAutomaticIndexRepairs[IndexStore.TryNormalizePath(rootPath) ?? rootPath] = reason;
         if (now)
             _ = RepairMonitoredIndexAsync(rootPath);
     }
@@ -367,7 +341,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> RepairMonitoredIndexAsync(string rootPath)
     {
-        var scope = new bk { aec = this, token = _liveMonitorRepairCts.Token, normalized = TryNormalizePath(rootPath) ?? rootPath };
+        var scope = new bk { aec = this, token = _liveMonitorRepairCts.Token, normalized = IndexStore.TryNormalizePath(rootPath) ?? rootPath };
         if (!_pendingAutomaticIndexRepairs.TryGetValue(scope.normalized, out var reason))
             return false;
 
@@ -411,7 +385,12 @@ public partial class MainWindow : Window
             var rules = new bm { root = root, aei = repair };
             await Task.Run(rules.aej, scope.token);
             repair.aef("Saving repaired index");
-            await SaveIndexIfConfiguredAsync(root, scope.token, repair.stopwatch.Elapsed, checkpoint);
+            if (!await SaveIndexIfConfiguredAsync(root, scope.token, repair.stopwatch.Elapsed, checkpoint))
+            {
+                ShowIndexMaintenanceStatus($"Index repair of {repair.folder.Path} saved nothing: it is no longer an enabled indexed folder.");
+                return true;
+            }
+
             _liveMonitorMessages.Remove(scope.normalized);
             ShowIndexMaintenanceStatus($"Index repaired: {repair.folder.Path} ({root.FileCount:N0} files). Reason: {reason}");
         }
@@ -482,7 +461,7 @@ public partial class MainWindow : Window
             {
                 if (cts.IsCancellationRequested || _exitRequested)
                     break;
-                if (TryNormalizePath(folder.Path) is not { } normalized || _liveMonitorRefreshes.Contains(normalized) || !Directory.Exists(folder.Path))
+                if (IndexStore.TryNormalizePath(folder.Path) is not { } normalized || _liveMonitorRefreshes.Contains(normalized) || !Directory.Exists(folder.Path))
                     continue;
 
                 ShowIndexMaintenanceStatus($"Refreshing the index of {folder.Path} in the background…");

@@ -77,7 +77,7 @@ public partial class MainWindow : Window
 
                 // Live upserts replace the snapshot row of the same path; deleted prefixes hide
                 // the rows at or below them.
-                if (useLegacyUiOverlay && (liveUpsertPaths.Contains(node.FullPath) || IsLiveDeleted(node.FullPath)))
+                if (useLegacyUiOverlay && (liveUpsertPaths.Contains(node.FullPath) || liveDeletedPrefixes.Any(prefix => IndexStore.IsSameOrParent(prefix, node.FullPath))))
                 {
                     continue;
                 }
@@ -92,7 +92,7 @@ public partial class MainWindow : Window
             {
                 foreach (ScanNode node in liveUpserts)
                 {
-                    if (!IsLiveDeleted(node.FullPath) && !Add(ref scope, node, pick))
+                    if (!liveDeletedPrefixes.Any(prefix => IndexStore.IsSameOrParent(prefix, node.FullPath)) && !Add(ref scope, node, pick))
                     {
                         break;
                     }
@@ -133,25 +133,6 @@ public partial class MainWindow : Window
                 SearchResultPicker.AddCandidate(scope.result, node, pick);
             }
             return true;
-        }
-
-        private bool IsLiveDeleted(string path)
-        {
-            foreach (string prefix in liveDeletedPrefixes)
-            {
-                try
-                {
-                    if (IndexStore.IsSameOrParent(prefix, path))
-                    {
-                        return true;
-                    }
-                }
-                catch
-                {
-                    // A path that cannot be compared is not hidden.
-                }
-            }
-            return false;
         }
     }
 

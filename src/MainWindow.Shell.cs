@@ -64,14 +64,13 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Items whose cleanup guidance does not allow direct cleanup (Windows- or app-managed and
-    /// protected locations) are left alone and named in the confirmation.
+    /// protected locations) and those ProtectedPathService refuses are left alone and named in the
+    /// confirmation; items inside a selected folder go with it (CleanupService.Plan).
     /// </summary>
     private async Task RemoveSelectedAsync(bool permanently)
     {
         var caption = permanently ? "Delete permanently" : "Move to Recycle Bin";
-        var selected = ItemsGrid.SelectedItems.OfType<ScanNode>().ToList();
-        var items = selected.Where(x => CleanupGuidanceService.CanDirectCleanup(x, out _)).ToList();
-        var skipped = selected.Except(items).Select(x => x.FullPath + " — " + x.CleanupGuidanceDisplay).ToList();
+        var (items, skipped) = CleanupService.Plan(ItemsGrid.SelectedItems.OfType<ScanNode>());
         if (items.Count == 0)
         {
             if (skipped.Count > 0)

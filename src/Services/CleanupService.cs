@@ -14,6 +14,36 @@ public sealed record CleanupResult(IReadOnlyList<string> Removed, IReadOnlyList<
 /// </summary>
 public sealed class CleanupService
 {
+    /// <summary>
+    /// What a removal of the selection takes, and what it leaves alone ("path — reason"): managed
+    /// and protected items are left alone, and an item below another one taken goes with that
+    /// folder, so it is neither counted nor removed a second time.
+    /// </summary>
+    public static (List<ScanNode> Items, List<string> Skipped) Plan(IEnumerable<ScanNode> selected)
+    {
+        var items = new List<ScanNode>();
+        var skipped = new List<string>();
+        foreach (var node in selected)
+        {
+            if (ProtectedPathService.TryGetProtectionReason(node.FullPath, out var protection))
+                skipped.Add(node.FullPath + " — " + protection);
+            else if (!CleanupGuidanceService.CanDirectCleanup(node, out _))
+                skipped.Add(node.FullPath + " — " + node.CleanupGuidanceDisplay);
+            else
+                items.Add(node);
+        }
+
+        var folders = items.Where(x => x.IsDirectory).Select(x => x.FullPath).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        items.RemoveAll(x =>
+        {
+            for (var parent = Path.GetDirectoryName(x.FullPath); parent != null; parent = Path.GetDirectoryName(parent))
+                if (folders.Contains(parent))
+                    return true;
+            return false;
+        });
+        return (items, skipped);
+    }
+
     public Task<CleanupResult> RecycleAsync(IReadOnlyList<ScanNode> items, CancellationToken cancellationToken = default) =>
         RunAsync(items, Recycle, cancellationToken);
 

@@ -36,7 +36,8 @@ public sealed class IndexLiveMonitorService : IDisposable
     public event EventHandler<LiveIndexCheckpointSavedEventArgs>? CheckpointSaved;
 
     /// <summary>
-    /// Quiet time after live changes before the index is saved with a fresh journal checkpoint.
+    /// Quiet time after live changes before the index is saved, with a fresh journal checkpoint
+    /// when one can be kept.
     /// </summary>
     public TimeSpan CheckpointDelay { get; set; } = TimeSpan.FromSeconds(30);
 
@@ -165,7 +166,7 @@ public sealed class IndexLiveMonitorService : IDisposable
             return none;
         }
 
-        bool inScope = IsUnder(root, path) && !string.Equals(root, path, StringComparison.OrdinalIgnoreCase)
+        bool inScope = IndexStore.IsSameOrParent(root, path) && !string.Equals(root, path, StringComparison.OrdinalIgnoreCase)
                        && !PathExclusionService.IsExcluded(path, options.ExcludedFolders, options.ExcludeWindowsRecycleBin);
         if (oldPath != null && tree.Contains(oldPath))
         {
@@ -183,6 +184,8 @@ public sealed class IndexLiveMonitorService : IDisposable
             ScanNode subtree;
             try
             {
+                // A directory link or junction is not followed, as in a scan: it has no place in the tree.
+                if (DirectoryTraversalPolicy.ShouldSkipDirectory(path, File.GetAttributes(path))) lock (gate) return tree.Delete(path);
                 subtree = await scanner.ScanAsync(path, null, options.ExcludedFolders, options.ExcludeWindowsRecycleBin, token).ConfigureAwait(false);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -197,11 +200,6 @@ public sealed class IndexLiveMonitorService : IDisposable
 
         lock (gate) return File.Exists(path) ? tree.UpsertFile(path, options.Rules) : tree.Delete(path);
     }
-
-    /// <summary>Equal, or below by whole segments, ignoring case; both paths are normalized.</summary>
-    private static bool IsUnder(string prefix, string path)
-        => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-           && (path.Length == prefix.Length || Path.EndsInDirectorySeparator(prefix) || path[prefix.Length] == Path.DirectorySeparatorChar);
 
     internal sealed record MonitorOptions(IReadOnlyCollection<CleanupRule> Rules, List<string> ExcludedFolders, bool ExcludeWindowsRecycleBin);
 
@@ -272,7 +270,7 @@ public sealed class IndexLiveMonitorService : IDisposable
                 while (true)
                 {
                     using var quiet = CancellationTokenSource.CreateLinkedTokenSource(token);
-                    if (_dirty && _canCheckpoint) quiet.CancelAfter(_owner.CheckpointDelay);
+                    if (_dirty) quiet.CancelAfter(_owner.CheckpointDelay);
                     bool more;
                     try
                     {
@@ -333,7 +331,7 @@ public sealed class IndexLiveMonitorService : IDisposable
             await ApplyQueuedAsync(token).ConfigureAwait(false);
             _journalId = journalId;
             _canCheckpoint = true;
-            await SaveCheckpointAsync(journalId, position, replayed > 0 || _dirty, token).ConfigureAwait(false);
+            await SaveCheckpointAsync((journalId, position), replayed > 0 || _dirty, token).ConfigureAwait(false);
             _owner.StatusChanged?.Invoke(_owner, new LiveIndexMonitorStatusEventArgs(_root,
                 $"Caught up {replayed:N0} change(s) from the NTFS journal; live monitoring is on.", LiveMonitoringCanContinue: true, AutoRepairNow: false));
         }
@@ -354,26 +352,34 @@ public sealed class IndexLiveMonitorService : IDisposable
             return await ApplyBatchAsync(plan, token).ConfigureAwait(false);
         }
 
+        /// <summary>
+        /// Without a checkpoint the changed tree is still saved, and no position is recorded: the
+        /// next start asks the journal from the last one, or refreshes.
+        /// </summary>
         private async Task SaveLiveCheckpointAsync(CancellationToken token)
         {
-            var capability = await CheckJournalAsync(_owner._client, _root, token).ConfigureAwait(false);
-            if (!capability.JournalAvailable || capability.JournalId != _journalId)
+            var capability = _canCheckpoint ? await CheckJournalAsync(_owner._client, _root, token).ConfigureAwait(false) : null;
+            if (capability != null && (!capability.JournalAvailable || capability.JournalId != _journalId))
             {
                 _canCheckpoint = false;
                 _owner.StatusChanged?.Invoke(_owner, new LiveIndexMonitorStatusEventArgs(_root,
                     "Live monitoring is on, but the journal checkpoint cannot be kept: " + capability.Message, LiveMonitoringCanContinue: true, AutoRepairNow: false));
-                return;
             }
             // Everything noticed up to the sampled tip goes into the saved index first.
             await ApplyQueuedAsync(token).ConfigureAwait(false);
-            await SaveCheckpointAsync(capability.JournalId, capability.NextUsn, true, token).ConfigureAwait(false);
+            await SaveCheckpointAsync(_canCheckpoint ? (capability!.JournalId, capability.NextUsn) : null, true, token).ConfigureAwait(false);
         }
 
-        private async Task SaveCheckpointAsync(ulong journalId, long nextUsn, bool saveIndex, CancellationToken token)
+        /// <summary>
+        /// Once a fresh tree of this root has been saved (a rescan), this tree is out of date:
+        /// neither it nor its checkpoint is saved.
+        /// </summary>
+        private async Task SaveCheckpointAsync((ulong JournalId, long NextUsn)? checkpoint, bool saveIndex, CancellationToken token)
         {
-            if (saveIndex) await _owner._indexStore.SaveAsync(_tree!.Root, token).ConfigureAwait(false);
+            bool current = !saveIndex || await _owner._indexStore.SaveAsync(Mutable, token).ConfigureAwait(false);
             _dirty = false;
-            _owner.CheckpointSaved?.Invoke(_owner, new LiveIndexCheckpointSavedEventArgs(Settings, journalId, nextUsn));
+            if (current && checkpoint is { } position)
+                _owner.CheckpointSaved?.Invoke(_owner, new LiveIndexCheckpointSavedEventArgs(Settings, position.JournalId, position.NextUsn));
         }
 
         private async Task ApplyQueuedAsync(CancellationToken token)
@@ -413,11 +419,11 @@ public sealed class IndexLiveMonitorService : IDisposable
             {
                 var mutation = await ApplyChangeAsync(_tree!, Mutable.Gate, _root, _owner._scanner, change, options, token).ConfigureAwait(false);
                 if (mutation.ChangeCount == 0) continue;
-                if (mutation.Upserts.Any(node => deleted.Any(prefix => IsUnder(prefix, node.FullPath))) || upserts.Count + deleted.Count >= LiveIndexUiCoalescer.MaxDetailedPaths)
+                if (mutation.Upserts.Any(node => deleted.Any(prefix => IndexStore.IsSameOrParent(prefix, node.FullPath))) || upserts.Count + deleted.Count >= LiveIndexUiCoalescer.MaxDetailedPaths)
                     Publish();
                 foreach (var prefix in mutation.DeletedPrefixes)
                 {
-                    foreach (var below in upserts.Keys.Where(path => IsUnder(prefix, path)).ToList()) upserts.Remove(below);
+                    foreach (var below in upserts.Keys.Where(path => IndexStore.IsSameOrParent(prefix, path)).ToList()) upserts.Remove(below);
                     deleted.Add(prefix);
                 }
                 foreach (var node in mutation.Upserts) upserts[node.FullPath] = node;

@@ -5,7 +5,7 @@ namespace FolderSpaceDetective.Services;
 /// <summary>
 /// The window's decisions about index upkeep: the health text, which configured folders the
 /// background refresh takes, when an automatic repair may run, and which live changes touch the
-/// folder on screen.
+/// folder on screen and how it is shown again.
 /// </summary>
 public static class IndexMaintenancePolicy
 {
@@ -87,6 +87,31 @@ public static class IndexMaintenancePolicy
             .Concat(batch.DeletedPrefixes)
             .Concat(batch.BulkRoots)
             .Any(path => IsRelated(viewPath, path));
+    }
+
+    /// <summary>
+    /// The live refresh of the folder on screen, as opening a folder from the index does: only
+    /// with saved indexes on and Pro features, from the cached index, pruned of the exclusions and
+    /// with the rules applied. The scanned root is taken again and the folder on screen found in
+    /// it, so the totals and Up keep their meaning. Null leaves the view as it is.
+    /// </summary>
+    public static async Task<(ScanNode Root, ScanNode Current)?> ReloadViewFromIndexAsync(IndexStore store, AppSettings settings, FolderSpaceLicenseManager license, IReadOnlyCollection<CleanupRule> rules, string rootPath, string currentPath)
+    {
+        if (!settings.UseSavedIndexes || !license.HasProFeatures
+            || await store.TrySnapshotCachedPathAsync(rootPath, settings.IndexedFolders, includeDescendants: true) is not { } cached
+            || !PathExclusionService.ApplyToTree(cached.Root, settings.ExcludedFolders, settings.ExcludeWindowsRecycleBin))
+        {
+            return null;
+        }
+
+        var current = cached.Root.DescendantsAndSelf().FirstOrDefault(x => string.Equals(x.FullPath, currentPath, StringComparison.OrdinalIgnoreCase));
+        if (current is null)
+        {
+            return null;
+        }
+
+        RuleMatcher.Apply(cached.Root, rules);
+        return (cached.Root, current);
     }
 
     private static bool IsRelated(string a, string b)

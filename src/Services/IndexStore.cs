@@ -54,6 +54,8 @@ public sealed class IndexStore
     private readonly ConcurrentDictionary<string, MutableIndexRoot> _mutableRoots = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<string, Catalog> _catalogs = new(StringComparer.OrdinalIgnoreCase);
     private readonly SemaphoreSlim _loadGate = new(1, 1);
+    // One save at a time, so a cached root's save cannot land after a fresh tree's (SaveAsync).
+    private readonly SemaphoreSlim _saveGate = new(1, 1);
 
     public IndexStore(string? directory = null)
     {
@@ -96,7 +98,7 @@ public sealed class IndexStore
     /// </summary>
     public async Task<IndexFile?> LoadHeaderAsync(string rootPath, CancellationToken cancellationToken = default)
     {
-        string? key = TryNormalize(rootPath);
+        string? key = TryNormalizePath(rootPath);
         if (key is null || !File.Exists(IndexPath(key)))
         {
             return null;
@@ -127,6 +129,43 @@ public sealed class IndexStore
     /// the one later searches read.
     /// </summary>
     public async Task SaveAsync(ScanNode root, CancellationToken cancellationToken = default)
+    {
+        await _saveGate.WaitAsync(cancellationToken);
+        try
+        {
+            await WriteIndexAsync(root, cancellationToken);
+        }
+        finally
+        {
+            _saveGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Saves a cached root's tree only while it is still the one cached for its path: once a
+    /// fresh tree of that root has been saved (a rescan), this tree is out of date and nothing is
+    /// written (false).
+    /// </summary>
+    public async Task<bool> SaveAsync(MutableIndexRoot mutable, CancellationToken cancellationToken = default)
+    {
+        await _saveGate.WaitAsync(cancellationToken);
+        try
+        {
+            if (!_mutableRoots.TryGetValue(NormalizePath(mutable.Root.FullPath), out var cached) || !ReferenceEquals(cached, mutable))
+            {
+                return false;
+            }
+
+            await WriteIndexAsync(mutable.Root, cancellationToken);
+            return true;
+        }
+        finally
+        {
+            _saveGate.Release();
+        }
+    }
+
+    private async Task WriteIndexAsync(ScanNode root, CancellationToken cancellationToken)
     {
         string key = NormalizePath(root.FullPath);
         var (cached, catalog, generation, rows) = Capture(key, root);
@@ -231,17 +270,44 @@ public sealed class IndexStore
     public bool TryGetCachedMutableRoot(string rootPath, out MutableIndexRoot? cached)
     {
         cached = null;
-        string? key = TryNormalize(rootPath);
+        string? key = TryNormalizePath(rootPath);
         return key is not null && _mutableRoots.TryGetValue(key, out cached);
     }
 
     /// <summary>
-    /// The catalogue rows with any live changes applied; null when the root has no catalogue.
+    /// Copies of the catalogue rows with any live changes applied, linked into their tree;
+    /// null when the root has no catalogue.
     /// </summary>
     public async Task<SearchCatalogLoadResult?> LoadSearchCatalogAsync(string rootPath, CancellationToken cancellationToken = default)
     {
         var catalog = await GetCatalogAsync(NormalizePath(rootPath), cancellationToken);
-        return catalog is null ? null : new SearchCatalogLoadResult(Effective(catalog), catalog.SavedUtc);
+        return catalog is null ? null : new SearchCatalogLoadResult(Linked(Effective(catalog)), catalog.SavedUtc);
+    }
+
+    /// <summary>
+    /// Rows are kept flat (live changes come as loose rows), so each copy is linked to the copy of
+    /// its parent folder by path, children largest first as the scanner keeps them.
+    /// </summary>
+    private static List<ScanNode> Linked(IReadOnlyList<ScanNode> rows)
+    {
+        var copies = rows.Select(x => Copy(x, deep: false, withChildren: false)).ToList();
+        var folders = new Dictionary<string, ScanNode>(StringComparer.OrdinalIgnoreCase);
+        foreach (ScanNode node in copies.Where(x => x.IsDirectory))
+        {
+            folders.TryAdd(node.FullPath, node);
+        }
+
+        // A stable sort keeps the saved order between rows of equal size.
+        foreach (ScanNode node in copies.OrderByDescending(x => x.SizeBytes))
+        {
+            if (folders.TryGetValue(node.ParentPath, out var parent))
+            {
+                node.Parent = parent;
+                parent.Children.Add(node);
+            }
+        }
+
+        return copies;
     }
 
     /// <summary>
@@ -268,30 +334,70 @@ public sealed class IndexStore
     }
 
     /// <summary>
-    /// Searches one root's catalogue. Null when the root has no catalogue. Without pick: at most
-    /// maxResults rows in catalogue order; with pick: the candidates SearchResultPicker needs for
-    /// the final choice across roots. matchRule, when given, sets each row's rule match.
-    /// </summary>
-    /// <summary>
-    /// The per-root search of Quick Search: a root whose index is not Ready answers null, as with
-    /// the header check of the other form; exclusions come in through candidateFilter.
+    /// The per-root search of Quick Search. Null when the root's index is not Ready or it has no
+    /// catalogue. Without pick: at most maxResults rows in catalogue order; with pick: the
+    /// candidates SearchResultPicker needs for the final choice across roots. Exclusions come in
+    /// through candidateFilter; matchRule, when given, sets each row's rule match.
     /// </summary>
     public async Task<IReadOnlyList<ScanNode>?> SearchCatalogAsync(string rootPath, string query, CancellationToken cancellationToken, int maxResults, bool excludeWindowsRecycleBin, Func<ScanNode, bool>? candidateFilter, Func<ScanNode, string?>? matchRule)
     {
         IndexFile? header = await LoadHeaderAsync(rootPath, cancellationToken);
-        return header?.State != IndexState.Ready
-            ? null
-            : await SearchAsync(rootPath, query, cancellationToken, maxResults, Array.Empty<string>(), excludeWindowsRecycleBin, candidateFilter, matchRule);
-    }
+        var catalog = header?.State == IndexState.Ready ? await GetCatalogAsync(NormalizePath(rootPath), cancellationToken) : null;
+        if (catalog is null)
+        {
+            return null;
+        }
 
-    public Task<IReadOnlyList<ScanNode>?> SearchCatalogAsync(string rootPath, IndexFile header, IReadOnlyCollection<CleanupRule> rules, IEnumerable<string>? excludedFolders, string query, CancellationToken cancellationToken, bool excludeWindowsRecycleBin, Func<ScanNode, string?> matchRule, int maxResults, Func<ScanNode, bool>? candidateFilter)
-        => header.State != IndexState.Ready
-            ? Task.FromResult<IReadOnlyList<ScanNode>?>(null)
-            : SearchAsync(rootPath, query, cancellationToken, maxResults, PathExclusionService.NormalizeExcludedFolders(excludedFolders), excludeWindowsRecycleBin, candidateFilter, matchRule);
+        var items = Effective(catalog);
+        var matches = SearchQueryMatcher.Compile(query);
+        var pick = SearchQueryMatcher.GetPickSelection(query);
+        bool perName = pick is not null && SearchQueryMatcher.UsesPerNameGrouping(query);
+        return await Task.Run(() =>
+        {
+            var result = new List<ScanNode>();
+            var byName = new Dictionary<string, List<ScanNode>>(StringComparer.OrdinalIgnoreCase);
+            int scanned = 0;
+            foreach (ScanNode node in items)
+            {
+                if ((scanned++ & 0xFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
+                if (!matches(node)
+                    || (excludeWindowsRecycleBin && PathExclusionService.IsInWindowsRecycleBin(node.FullPath))
+                    || (candidateFilter is not null && !candidateFilter(node)))
+                {
+                    continue;
+                }
+
+                if (pick is null)
+                {
+                    result.Add(node);
+                    if (result.Count >= maxResults) break;
+                }
+                else if (perName)
+                {
+                    SearchResultPicker.AddCandidatePerName(byName, node, pick);
+                }
+                else
+                {
+                    SearchResultPicker.AddCandidate(result, node, pick);
+                }
+            }
+
+            // Rows go out as copies, so a caller setting RuleMatchReason leaves the catalogue alone.
+            var chosen = perName ? SearchResultPicker.FlattenPerNameCandidates(byName) : result;
+            return (IReadOnlyList<ScanNode>?)chosen
+                .Select(node =>
+                {
+                    var row = Copy(node, deep: false, withChildren: false);
+                    if (matchRule is not null) row.RuleMatchReason = matchRule(row);
+                    return row;
+                })
+                .ToList();
+        }, cancellationToken);
+    }
 
     public bool IsSearchCatalogDirty(string rootPath)
     {
-        string? key = TryNormalize(rootPath);
+        string? key = TryNormalizePath(rootPath);
         return key is not null && _catalogs.TryGetValue(key, out var catalog) && catalog.Dirty;
     }
 
@@ -306,8 +412,8 @@ public sealed class IndexStore
         {
             foreach (string removed in removedPaths)
             {
-                string prefix = TryNormalize(removed) ?? removed;
-                foreach (string path in catalog.Upserts.Keys.Where(x => IsUnder(prefix, x)).ToList())
+                string prefix = TryNormalizePath(removed) ?? removed;
+                foreach (string path in catalog.Upserts.Keys.Where(x => IsSameOrParent(prefix, x)).ToList())
                 {
                     catalog.Upserts.Remove(path);
                 }
@@ -332,7 +438,7 @@ public sealed class IndexStore
     /// </summary>
     public void ScheduleSearchCatalogCompactionIfNeeded(string rootPath)
     {
-        string? key = TryNormalize(rootPath);
+        string? key = TryNormalizePath(rootPath);
         if (key is null || !_catalogs.TryGetValue(key, out var catalog))
         {
             return;
@@ -374,7 +480,7 @@ public sealed class IndexStore
     /// </summary>
     public void ReleaseRecentRootsExcept(IEnumerable<string> rootsToKeep)
     {
-        var keep = new HashSet<string>(rootsToKeep.Select(TryNormalize).OfType<string>(), StringComparer.OrdinalIgnoreCase);
+        var keep = new HashSet<string>(rootsToKeep.Select(TryNormalizePath).OfType<string>(), StringComparer.OrdinalIgnoreCase);
         foreach (string key in _mutableRoots.Keys.Where(x => !keep.Contains(x)).ToList())
         {
             _mutableRoots.TryRemove(key, out _);
@@ -382,12 +488,14 @@ public sealed class IndexStore
     }
 
     /// <summary>
-    /// A copy of the folder at path from a cached in-memory root of an enabled configured folder:
-    /// with its whole subtree, or with its children only. Null when no cached root holds it.
+    /// A copy of the folder at path, with its whole subtree, from a cached in-memory root of an
+    /// enabled configured folder. includeDescendants names the view chosen, but the window may
+    /// switch views without loading again, so the copy holds what either view shows. Null when no
+    /// cached root holds it.
     /// </summary>
     public Task<IndexLoadResult?> TrySnapshotCachedPathAsync(string path, IEnumerable<IndexedFolderSettings> configured, bool includeDescendants)
     {
-        string? target = TryNormalize(path);
+        string? target = TryNormalizePath(path);
         var roots = EnabledRoots(configured).ToList();
         return Task.Run(() =>
         {
@@ -408,7 +516,7 @@ public sealed class IndexStore
                     var node = FindNode(cached.Root, target);
                     if (node is not null)
                     {
-                        return new IndexLoadResult(Copy(node, includeDescendants), key, cached.SavedUtc);
+                        return new IndexLoadResult(Copy(node, deep: true), key, cached.SavedUtc);
                     }
                 }
             }
@@ -433,61 +541,6 @@ public sealed class IndexStore
                 // A root whose catalogue cannot be read is simply not warmed.
             }
         }
-    }
-
-    private async Task<IReadOnlyList<ScanNode>?> SearchAsync(string rootPath, string query, CancellationToken cancellationToken, int maxResults, IReadOnlyList<string> excluded, bool excludeRecycleBin, Func<ScanNode, bool>? candidateFilter, Func<ScanNode, string?>? matchRule)
-    {
-        var catalog = await GetCatalogAsync(NormalizePath(rootPath), cancellationToken);
-        if (catalog is null)
-        {
-            return null;
-        }
-
-        var items = Effective(catalog);
-        var matches = SearchQueryMatcher.Compile(query);
-        var pick = SearchQueryMatcher.GetPickSelection(query);
-        bool perName = pick is not null && SearchQueryMatcher.UsesPerNameGrouping(query);
-        return await Task.Run(() =>
-        {
-            var result = new List<ScanNode>();
-            var byName = new Dictionary<string, List<ScanNode>>(StringComparer.OrdinalIgnoreCase);
-            int scanned = 0;
-            foreach (ScanNode node in items)
-            {
-                if ((scanned++ & 0xFFF) == 0) cancellationToken.ThrowIfCancellationRequested();
-                if (!matches(node)
-                    || ((excluded.Count > 0 || excludeRecycleBin) && PathExclusionService.IsExcluded(node.FullPath, excluded, excludeRecycleBin))
-                    || (candidateFilter is not null && !candidateFilter(node)))
-                {
-                    continue;
-                }
-
-                if (pick is null)
-                {
-                    result.Add(node);
-                    if (result.Count >= maxResults) break;
-                }
-                else if (perName)
-                {
-                    SearchResultPicker.AddCandidatePerName(byName, node, pick);
-                }
-                else
-                {
-                    SearchResultPicker.AddCandidate(result, node, pick);
-                }
-            }
-
-            // Rows go out as copies, so a caller setting RuleMatchReason leaves the catalogue alone.
-            var chosen = perName ? SearchResultPicker.FlattenPerNameCandidates(byName) : result;
-            return (IReadOnlyList<ScanNode>?)chosen
-                .Select(node =>
-                {
-                    var row = Copy(node, deep: false, withChildren: false);
-                    if (matchRule is not null) row.RuleMatchReason = matchRule(row);
-                    return row;
-                })
-                .ToList();
-        }, cancellationToken);
     }
 
     private async Task<Catalog?> GetCatalogAsync(string key, CancellationToken cancellationToken)
@@ -537,7 +590,7 @@ public sealed class IndexStore
         }
 
         return items
-            .Where(x => !upserts.ContainsKey(x.FullPath) && !removed.Any(prefix => IsUnder(prefix, x.FullPath)))
+            .Where(x => !upserts.ContainsKey(x.FullPath) && !removed.Any(prefix => IsSameOrParent(prefix, x.FullPath)))
             .Concat(upserts.Values)
             .ToList();
     }
@@ -561,19 +614,12 @@ public sealed class IndexStore
         }
     }
 
-    /// <summary>
-    /// Normalized paths only: true when path is prefix or lies below it.
-    /// </summary>
-    private static bool IsUnder(string prefix, string path)
-        => path.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)
-           && (path.Length == prefix.Length || Path.EndsInDirectorySeparator(prefix) || path[prefix.Length] is '\\' or '/');
-
     private static ScanNode? FindNode(ScanNode root, string target)
     {
         ScanNode? node = root;
         while (node is not null && !string.Equals(node.FullPath, target, StringComparison.OrdinalIgnoreCase))
         {
-            node = node.Children.FirstOrDefault(x => x.IsDirectory && IsUnder(x.FullPath, target));
+            node = node.Children.FirstOrDefault(x => x.IsDirectory && IsSameOrParent(x.FullPath, target));
         }
 
         return node;
@@ -764,12 +810,15 @@ public sealed class IndexStore
     private IEnumerable<string> EnabledRoots(IEnumerable<IndexedFolderSettings> configured)
         => configured
             .Where(x => x.Enabled && !string.IsNullOrWhiteSpace(x.Path))
-            .Select(x => TryNormalize(x.Path))
+            .Select(x => TryNormalizePath(x.Path))
             .OfType<string>()
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
-    private static string? TryNormalize(string path)
+    /// <summary>
+    /// NormalizePath, or null for a path that is not valid.
+    /// </summary>
+    public static string? TryNormalizePath(string path)
     {
         try { return NormalizePath(path); }
         catch { return null; }

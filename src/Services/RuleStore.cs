@@ -33,6 +33,4 @@ public sealed class RuleStore
 
         return new List<CleanupRule>();
     }
-
-    public void Save(IEnumerable<CleanupRule> rules) => JsonFile.Write(_path, rules.ToList(), Options);
 }

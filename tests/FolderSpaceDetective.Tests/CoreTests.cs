@@ -204,7 +204,7 @@ public sealed class CoreTests : IDisposable
         settings.GridColumnVisibility["Size"] = false;
         settings.SizeColorRules.HighPercent = 90;
         new SettingsStore(_dir).Save(settings);
-        new RuleStore(_dir).Save(new[] { new CleanupRule { Name = "Logs", Target = RuleTargets.FileExtension, Pattern = "log", Enabled = false, MinimumAgeDays = 7, MinimumSizeMB = 1.5 } });
+        System.IO.File.WriteAllText(Path.Combine(_dir, "rules.json"), System.Text.Json.JsonSerializer.Serialize(new[] { new CleanupRule { Name = "Logs", Target = RuleTargets.FileExtension, Pattern = "log", Enabled = false, MinimumAgeDays = 7, MinimumSizeMB = 1.5 } }));
 
         AppSettings loaded = new SettingsStore(_dir).Load();
         Assert.False(loaded.ExcludeWindowsRecycleBin);

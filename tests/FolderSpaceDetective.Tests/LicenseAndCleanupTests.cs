@@ -96,22 +96,24 @@ public sealed class LicenseAndCleanupTests : IDisposable
     }
 
     [Fact]
-    public async Task PermanentDeleteRemovesFileAndFolder()
+    public async Task PermanentDeleteTakesItemsInsideASelectedFolderWithIt_AndLeavesProtectedOnesAlone()
     {
         var file = Path.Combine(_dir, "old.bin");
         var folder = Path.Combine(_dir, "cache");
         File.WriteAllText(file, "x");
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "inner.tmp"), "y");
+        Directory.CreateDirectory(Path.Combine(folder, "sub"));
+        File.WriteAllText(Path.Combine(folder, "sub", "inner.tmp"), "yy");
+        // Ctrl+A in "All files and folders below here": the folder and everything in it.
+        var selected = (await new FolderScanner().ScanAsync(_dir, null, null, false, default)).DescendantsAndSelf().Skip(1).ToList();
+        selected.Add(new ScanNode { FullPath = "/", Name = "/", IsDirectory = true });
 
-        var result = await new CleanupService().DeletePermanentlyAsync(new[]
-        {
-            new ScanNode { FullPath = file, Name = "old.bin", SizeBytes = 1, FileCount = 1 },
-            new ScanNode { FullPath = folder, Name = "cache", IsDirectory = true, SizeBytes = 1, FileCount = 1 }
-        });
+        var (items, skipped) = CleanupService.Plan(selected);
+        var result = await new CleanupService().DeletePermanentlyAsync(items);
 
+        Assert.Equal(3, items.Sum(x => x.SizeBytes));
+        Assert.Contains("root of a drive or volume", Assert.Single(skipped));
         Assert.Empty(result.Failed);
-        Assert.Equal(new[] { file, folder }, result.Removed);
+        Assert.Equal(new[] { folder, file }, result.Removed);
         Assert.False(File.Exists(file));
         Assert.False(Directory.Exists(folder));
     }

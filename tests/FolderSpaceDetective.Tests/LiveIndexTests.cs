@@ -64,6 +64,12 @@ public sealed class LiveIndexTests : IDisposable
         throw new TimeoutException("No event: " + what);
     }
 
+    /// <summary>
+    /// The rows saved on disk, read by a store of their own so nothing in memory answers.
+    /// </summary>
+    private async Task<IReadOnlyList<ScanNode>> SavedRowsAsync()
+        => (await new IndexStore(Path.Combine(_dir, "store")).LoadSearchCatalogAsync(_root))!.Items;
+
     private static async Task<IReadOnlyList<ScanNode>> SearchAsync(IndexStore store, string root, string query)
         => await store.SearchCatalogAsync(root, query, default, 50, false, null, null) ?? Array.Empty<ScanNode>();
 
@@ -120,6 +126,66 @@ public sealed class LiveIndexTests : IDisposable
         File.WriteAllText(Path.Combine(_root, "after.txt"), "x");
         await Task.Delay(600);
         Assert.DoesNotContain(updates, e => e.Upserts.Any(n => n.FullPath.StartsWith(skipped) || n.Name == "after.txt"));
+    }
+
+    [Fact]
+    public async Task WithoutAJournalCheckpoint_LiveChangesStillReachTheSavedIndex()
+    {
+        string old = Path.Combine(_root, "old.txt"), added = Path.Combine(_root, "new.txt");
+        File.WriteAllText(old, "x");
+        var (store, scanner, folder) = await SavedIndexAsync();
+        using var monitor = new IndexLiveMonitorService(store, scanner, NoService()) { CheckpointDelay = TimeSpan.FromMilliseconds(200) };
+        await monitor.ConfigureAsync(new[] { folder }, Array.Empty<CleanupRule>(), null, false);
+
+        File.WriteAllText(added, "x");
+        File.Delete(old);
+
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed < EventWait && (await SavedRowsAsync()).Select(n => n.FullPath).Contains(old))
+            await Task.Delay(100);
+        Assert.Equal(new[] { _root, added }, (await SavedRowsAsync()).Select(n => n.FullPath));
+    }
+
+    [Fact]
+    public async Task LiveDirectoryLink_IsNotFollowed()
+    {
+        var (store, scanner, folder) = await SavedIndexAsync();
+        string target = Directory.CreateDirectory(Path.Combine(_dir, "target")).FullName;
+        File.WriteAllText(Path.Combine(target, "far.txt"), "12345");
+        using var monitor = new IndexLiveMonitorService(store, scanner, NoService());
+        var updates = new ConcurrentQueue<LiveIndexUpdatedEventArgs>();
+        monitor.IndexUpdated += (_, e) => updates.Enqueue(e);
+        await monitor.ConfigureAsync(new[] { folder }, Array.Empty<CleanupRule>(), null, false);
+
+        string link = Directory.CreateSymbolicLink(Path.Combine(_root, "link"), target).FullName;
+        string after = Path.Combine(_root, "after.txt");
+        File.WriteAllText(after, "x");
+        await WaitForAsync(updates, e => e.Upserts.Any(n => n.FullPath == after), "file made after the link");
+
+        Assert.DoesNotContain(updates, e => e.Upserts.Any(n => n.FullPath.StartsWith(link)));
+        Assert.Equal((1L, 1L), ((await store.GetMutableRootAsync(_root))!.Root.FileCount, (await store.GetMutableRootAsync(_root))!.Root.SizeBytes));
+    }
+
+    [Fact]
+    public async Task OldMonitor_DoesNotSaveOverTheFreshIndexOfARescan()
+    {
+        var (store, scanner, folder) = await SavedIndexAsync();
+        using var monitor = new IndexLiveMonitorService(store, scanner, NoService()) { CheckpointDelay = TimeSpan.FromSeconds(1) };
+        var updates = new ConcurrentQueue<LiveIndexUpdatedEventArgs>();
+        monitor.IndexUpdated += (_, e) => updates.Enqueue(e);
+        await monitor.ConfigureAsync(new[] { folder }, Array.Empty<CleanupRule>(), null, false);
+        string live = Path.Combine(_root, "live.txt");
+        File.WriteAllText(live, "x");
+        await WaitForAsync(updates, e => e.Upserts.Any(n => n.FullPath == live), "create");
+
+        // A rescan saves its tree (here one that leaves the file out) before the monitor restarts.
+        await store.SaveAsync(await scanner.ScanAsync(_root, null, new[] { live }, false, default));
+        var fresh = await store.GetMutableRootAsync(_root);
+        await Task.Delay(monitor.CheckpointDelay * 3);
+
+        Assert.Equal(new[] { _root }, (await SavedRowsAsync()).Select(n => n.FullPath));
+        Assert.True(store.TryGetCachedMutableRoot(_root, out var cached));
+        Assert.Same(fresh, cached);
     }
 
     [Fact]

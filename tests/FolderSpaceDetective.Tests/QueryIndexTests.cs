@@ -49,12 +49,13 @@ public sealed class QueryIndexTests : IDisposable
     private string Rel(ScanNode node) => Path.GetRelativePath(Root1, node.FullPath).Replace('\\', '/');
 
     /// <summary>
-    /// The Quick Search flow for one root: header, catalogue search, then the final pick.
+    /// The Quick Search flow for one root: the catalogue search with the window's exclusion
+    /// filter, then the final pick.
     /// </summary>
     private async Task<string> QuickSearchAsync(string query, params string[] excluded)
     {
-        var header = await _store.LoadHeaderAsync(Root1);
-        var rows = await _store.SearchCatalogAsync(Root1, header!, Array.Empty<CleanupRule>(), excluded, query, default, false, _ => null, 1000, null);
+        Func<ScanNode, bool>? filter = excluded.Length == 0 ? null : node => !PathExclusionService.IsExcluded(node.FullPath, excluded, false);
+        var rows = await _store.SearchCatalogAsync(Root1, query, default, 1000, false, filter, null);
         var pick = SearchQueryMatcher.GetPickSelection(query);
         if (pick is not null)
         {
@@ -97,7 +98,6 @@ public sealed class QueryIndexTests : IDisposable
         var header = await fresh.LoadHeaderAsync(Root1);
 
         Assert.Equal(IndexState.Stale, header!.State);
-        Assert.Null(await fresh.SearchCatalogAsync(Root1, header, Array.Empty<CleanupRule>(), null, "report", default, false, _ => null, 100, null));
         Assert.Null(await fresh.SearchCatalogAsync(Root1, "report", default, 100, false, null, null));
         Assert.Null(await fresh.LoadSearchCatalogAsync(Root1));
         Assert.NotNull(await fresh.GetMutableRootAsync(Root1));
@@ -131,9 +131,8 @@ public sealed class QueryIndexTests : IDisposable
     public async Task QuickSearchLeavesOutExcludedFoldersAndStopsAtMaxResults()
     {
         await ScanAndSaveAsync(Root1);
-        var header = await _store.LoadHeaderAsync(Root1);
 
-        var capped = await _store.SearchCatalogAsync(Root1, header!, Array.Empty<CleanupRule>(), null, "report", default, false, _ => "rule", 2, null);
+        var capped = await _store.SearchCatalogAsync(Root1, "report", default, 2, false, null, _ => "rule");
 
         Assert.Equal("Projects/docs/report.pdf|Projects/src/report final.txt", await QuickSearchAsync("report", Path.Combine(Root1, "Archive")));
         Assert.Equal(2, capped!.Count);
@@ -199,6 +198,48 @@ public sealed class QueryIndexTests : IDisposable
     }
 
     [Fact]
+    public async Task WarmedIndexOfOneRootOpensAsATree_LiveRowsIncluded()
+    {
+        await ScanAndSaveAsync(Root1);
+        string added = Path.Combine(Root1, "Archive", "new.pdf");
+        _store.ApplySearchCatalogDelta(Root1, new[] { new ScanNode { Name = "new.pdf", FullPath = added, SizeBytes = 550, FileCount = 1 } }, Array.Empty<string>());
+
+        var snapshot = await new AllIndexedSearchService(_store).LoadAsync(Folders(Root1), Array.Empty<CleanupRule>());
+
+        Assert.True(snapshot.TryGetFolder(Root1, out var root));
+        Assert.Equal(new[] { "Archive", "Projects" }, root!.Node.Children.Select(x => x.Name));
+        Assert.Equal(new[] { "old.pdf", "new.pdf", "report.pdf" }, root.Node.Children[0].Children.Select(x => x.Name));
+        Assert.Equal(12, root.Node.DescendantsAndSelf().Count());
+        Assert.All(root.Node.DescendantsAndSelf().Skip(1), x => Assert.Contains(x, x.Parent!.Children));
+    }
+
+    [Fact]
+    public async Task LiveViewRefreshKeepsTheScannedRootLeavesOutExclusionsAndNeedsPro()
+    {
+        await ScanAndSaveAsync(Root1);
+        await _store.GetMutableRootAsync(Root1);
+        string docs = Path.Combine(Root1, "Projects", "docs");
+        var settings = new AppSettings { IndexedFolders = Folders(Root1), ExcludedFolders = { Path.Combine(Root1, "Archive") } };
+        var trial = new FolderSpaceLicenseManager(Directory.CreateDirectory(Path.Combine(_dir, "trial")).FullName);
+        string ended = Directory.CreateDirectory(Path.Combine(_dir, "ended")).FullName;
+        File.WriteAllText(Path.Combine(ended, "license.json"), System.Text.Json.JsonSerializer.Serialize(
+            new LicenseStateData { TrialStartedUtc = DateTime.UtcNow.AddDays(-20), LastSeenUtc = DateTime.UtcNow.AddDays(-20) }));
+        Task<(ScanNode Root, ScanNode Current)?> Reload(FolderSpaceLicenseManager license)
+            => IndexMaintenancePolicy.ReloadViewFromIndexAsync(_store, settings, license, Array.Empty<CleanupRule>(), Root1, docs);
+
+        var view = (await Reload(trial))!.Value;
+
+        Assert.Equal(IndexStore.NormalizePath(Root1), view.Root.FullPath);
+        Assert.Equal(docs, view.Current.FullPath);
+        Assert.Same(view.Root, view.Current.Parent!.Parent);
+        Assert.Equal(new[] { "Projects" }, view.Root.Children.Select(x => x.Name));
+        Assert.Equal(1000, view.Root.SizeBytes);
+        Assert.Null(await Reload(new FolderSpaceLicenseManager(ended)));
+        settings.UseSavedIndexes = false;
+        Assert.Null(await Reload(trial));
+    }
+
+    [Fact]
     public async Task MutableRootIsLinkedSharedAndSnapshotted()
     {
         await ScanAndSaveAsync(Root1);
@@ -206,14 +247,14 @@ public sealed class QueryIndexTests : IDisposable
 
         Assert.Null(await _store.TrySnapshotCachedPathAsync(projects, Folders(Root1), true));
         var mutable = await _store.GetMutableRootAsync(Root1);
-        var shallow = await _store.TrySnapshotCachedPathAsync(projects, Folders(Root1), false);
+        // Opened in "direct children" view, the window may switch to "all below" without a reload.
+        var directView = await _store.TrySnapshotCachedPathAsync(projects, Folders(Root1), false);
         var deep = await _store.TrySnapshotCachedPathAsync(projects, Folders(Root1), true);
 
         Assert.True(_store.TryGetCachedMutableRoot(Root1, out var cached));
         Assert.Same(mutable, cached);
         Assert.All(mutable!.Root.DescendantsAndSelf().Skip(1), x => Assert.Contains(x, x.Parent!.Children));
-        Assert.Equal(2, shallow!.Root.Children.Count);
-        Assert.All(shallow.Root.Children, x => Assert.Empty(x.Children));
+        Assert.Equal(7, directView!.Root.DescendantsAndSelf().Count());
         Assert.Equal(7, deep!.Root.DescendantsAndSelf().Count());
         _store.ReleaseRecentRootsExcept(Array.Empty<string>());
         Assert.False(_store.TryGetCachedMutableRoot(Root1, out _));
