@@ -423,6 +423,8 @@ public partial class MainWindow
         _scanCts?.Cancel();
         _scanCts?.Dispose();
         _scanCts = new CancellationTokenSource();
+        // This scan keeps its own token, so a later scan that replaces _scanCts still cancels it.
+        var scanToken = _scanCts.Token;
 
         SetScanning(true);
         _isForegroundScanning = true;
@@ -464,7 +466,7 @@ public partial class MainWindow
                 cachedIndexed = TryGetWarmedIndexedFolder(path);
                 if (cachedIndexed is null)
                 {
-                    indexed = await _indexStore.TryLoadBestAsync(path, _settings.IndexedFolders, _scanCts.Token);
+                    indexed = await _indexStore.TryLoadBestAsync(path, _settings.IndexedFolders, scanToken);
                 }
             }
 
@@ -501,9 +503,9 @@ public partial class MainWindow
                 // made during the disk scan can be replayed afterwards.
                 var preScanCheckpoint = configuredForHandoff is null
                     ? null
-                    : await _refreshHandoff.CaptureBeforeScanAsync(configuredForHandoff.Path, _scanCts.Token);
-                root = await _scanner.ScanAsync(path, progress, _settings.ExcludedFolders, _settings.ExcludeWindowsRecycleBin, _scanCts.Token);
-                refreshedConfiguredIndex = await SaveIndexIfConfiguredAsync(root, _scanCts.Token, DateTime.UtcNow - diskScanStarted, preScanCheckpoint);
+                    : await _refreshHandoff.CaptureBeforeScanAsync(configuredForHandoff.Path, scanToken);
+                root = await _scanner.ScanAsync(path, progress, _settings.ExcludedFolders, _settings.ExcludeWindowsRecycleBin, scanToken);
+                refreshedConfiguredIndex = await SaveIndexIfConfiguredAsync(root, scanToken, DateTime.UtcNow - diskScanStarted, preScanCheckpoint);
             }
 
             _root = root;
@@ -551,9 +553,12 @@ public partial class MainWindow
         finally
         {
             // Runs on success, cancel and failure, so the Scan and Cancel buttons are always
-            // restored.
-            _isForegroundScanning = false;
-            SetScanning(false);
+            // restored, unless a newer scan has taken them over.
+            if (_scanCts?.Token == scanToken)
+            {
+                _isForegroundScanning = false;
+                SetScanning(false);
+            }
         }
     }
 

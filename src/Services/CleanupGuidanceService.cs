@@ -116,9 +116,9 @@ public static class CleanupGuidanceService
                 "Remove the owning application or use its cleanup/reset option; do not delete unknown ProgramData folders blindly.");
 
         string temp = NormalizeKnown(Path.GetTempPath());
-        // This must run before the AppData check at the Local folder, or the temp folder would be
-        // classed Managed.
-        if (IsSameOrBelow(fullPath, temp))
+        // This must run before the AppData check at the Local folder, or the items in the temp
+        // folder would be classed Managed. The temp folder itself is left to the later rules.
+        if (IsSameOrBelow(fullPath, temp) && !string.Equals(fullPath, temp, StringComparison.OrdinalIgnoreCase))
             return UsuallySafe("temporary file", "This item is inside your user temporary folder. Applications normally recreate temporary data when needed.",
                 "Close apps that may be using it, then send it to the Recycle Bin. Files currently in use may need to be skipped.");
 
@@ -133,9 +133,9 @@ public static class CleanupGuidanceService
                 "Identify the owning application first. Prefer the application's cleanup/reset/uninstall controls instead of deleting an unknown folder.");
 
         // The path is built as profile plus "Downloads", so a relocated Downloads folder is not
-        // matched here.
+        // matched here. The Downloads folder itself is left to the protection list below.
         string downloads = NormalizeKnown(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"));
-        if (IsSameOrBelow(fullPath, downloads))
+        if (IsSameOrBelow(fullPath, downloads) && !string.Equals(fullPath, downloads, StringComparison.OrdinalIgnoreCase))
         {
             // Directories in Downloads always get "personal download". Only files are checked by
             // extension.

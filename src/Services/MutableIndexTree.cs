@@ -130,7 +130,7 @@ public sealed class MutableIndexTree
             var delta = size - oldSize;
             existing.RuleMatchReason = newReason;
             if (delta != 0) AdjustAncestors(parent, delta, 0, 0);
-            RecalculatePercentages(parent);
+            SortAndRecalculate(parent);
             return new LiveIndexMutation(new[] { existing }, Array.Empty<string>(), 1);
         }
 
@@ -296,7 +296,8 @@ public sealed class MutableIndexTree
         SortAndRecalculate(oldParent);
 
         // Renaming builds new nodes with rewritten paths instead of changing the old ones, which
-        // are already out of the lookup.
+        // are already out of the lookup. A node already at the new path is replaced.
+        if (_byPath.ContainsKey(normalizedNew)) Delete(normalizedNew);
         var clone = CloneWithNewPrefix(node, normalizedOld, normalizedNew, newParent);
         RuleMatcher.Apply(clone, rules);
         newParent.Children.Add(clone);

@@ -119,8 +119,8 @@ public sealed class LicenseAndCleanupTests : IDisposable
     }
 
     /// <summary>
-    /// Given as files, so a broken guard could not remove a folder tree; the real temp folder is
-    /// usually-safe by guidance, so only the protection list refuses it.
+    /// Given as files, so a broken guard could not remove a folder tree. The cleanup guidance
+    /// offers none of them for direct cleanup either, the temp folder itself included.
     /// </summary>
     public static TheoryData<string, string> Refused() => new()
     {
@@ -134,8 +134,10 @@ public sealed class LicenseAndCleanupTests : IDisposable
     [MemberData(nameof(Refused))]
     public async Task ProtectedOrManagedItemIsRefusedWithAReason(string path, string reason)
     {
-        var result = await new CleanupService().DeletePermanentlyAsync(new[] { new ScanNode { FullPath = path, Name = Path.GetFileName(path), SizeBytes = 1, FileCount = 1 } });
+        var node = new ScanNode { FullPath = path, Name = Path.GetFileName(path), SizeBytes = 1, FileCount = 1 };
+        var result = await new CleanupService().DeletePermanentlyAsync(new[] { node });
 
+        Assert.False(CleanupGuidanceService.CanDirectCleanup(node, out _));
         Assert.Empty(result.Removed);
         Assert.Contains(reason, Assert.Single(result.Failed));
     }

@@ -167,6 +167,32 @@ public sealed class LiveIndexTests : IDisposable
     }
 
     [Fact]
+    public async Task LiveTree_AFileThatGrowsOrIsReplacedByARename_KeepsSharesOrderAndTotals()
+    {
+        string a = Directory.CreateDirectory(Path.Combine(_root, "a")).FullName, b = Directory.CreateDirectory(Path.Combine(_root, "b")).FullName;
+        string small = Path.Combine(a, "small.txt"), big = Path.Combine(a, "big.txt"), temp = Path.Combine(a, "big.tmp");
+        File.WriteAllText(small, "1");
+        File.WriteAllText(big, "22");
+        File.WriteAllText(Path.Combine(b, "b.txt"), "4444");
+        var tree = new MutableIndexTree(await new FolderScanner().ScanAsync(_root, null, null, false, default));
+        var nodeA = tree.Find(a)!;
+
+        File.WriteAllText(small, "1234567890");
+        tree.UpsertFile(small, Array.Empty<CleanupRule>());
+        Assert.Equal(75, nodeA.PercentOfParent);
+        Assert.Equal(new[] { small, big }, nodeA.Children.Select(n => n.FullPath));
+
+        // A save that writes a temporary copy and renames it over the file.
+        File.WriteAllText(temp, "333");
+        tree.UpsertFile(temp, Array.Empty<CleanupRule>());
+        File.Move(temp, big, overwrite: true);
+        tree.Rename(temp, big, Array.Empty<CleanupRule>());
+        Assert.Equal(new[] { small, big }, nodeA.Children.Select(n => n.FullPath));
+        Assert.Equal((13L, 2L), (nodeA.SizeBytes, nodeA.FileCount));
+        Assert.Equal((17L, 3L), (tree.Root.SizeBytes, tree.Root.FileCount));
+    }
+
+    [Fact]
     public async Task OldMonitor_DoesNotSaveOverTheFreshIndexOfARescan()
     {
         var (store, scanner, folder) = await SavedIndexAsync();
