@@ -660,13 +660,12 @@ public partial class MainWindow
             // View index 1 lists every descendant except the current node itself. The type filter
             // is also applied here, before sorting.
             var descendants = _current.DescendantsAndSelf().Where(n => !ReferenceEquals(n, _current));
-            var byType = TypeFilterCombo.SelectedIndex switch
+            sourceItems = TypeFilterCombo.SelectedIndex switch
             {
                 1 => descendants.Where(n => n.IsDirectory),
                 2 => descendants.Where(n => !n.IsDirectory),
                 _ => descendants
             };
-            sourceItems = byType;
         }
         else
         {
@@ -675,13 +674,13 @@ public partial class MainWindow
 
         // Sorted largest first and copied into a list, so the view does not enumerate the tree
         // again.
-        var selectedItems = sourceItems.OrderByDescending(n => n.SizeBytes).ToList();
+        var sortedItems = sourceItems.OrderByDescending(n => n.SizeBytes).ToList();
         // Pending search work is cancelled before the items are replaced, so an older search
         // cannot apply to the new list.
         _searchFilterCts?.Cancel();
         _searchDebounceTimer.Stop();
-        _viewItems = selectedItems;
-        _baseView = CreateFilteredView(selectedItems);
+        _viewItems = sortedItems;
+        _baseView = CreateFilteredView(sortedItems);
         SetActiveView(_baseView);
 
         if (!string.IsNullOrWhiteSpace(SearchTextBox.Text))

@@ -42,23 +42,23 @@ public partial class MainWindow : Window
         {
             // Narrow the saved full set rather than the visible rows, so backspacing toward the
             // saved query brings rows back.
-            IReadOnlyList<ScanNode> candidate = QuickSearchPresentation.NarrowPathRows(
+            IReadOnlyList<ScanNode> narrowedRows = QuickSearchPresentation.NarrowPathRows(
                 _completeQuickSearchCandidates,
                 query);
 
             // Replace the view only when the rows differ, so sort, selection and focus are not
             // reset for nothing.
             if (_view is null
-                || !QuickSearchPresentation.AreSameRows(_view.Cast<object>().OfType<ScanNode>(), candidate))
+                || !QuickSearchPresentation.AreSameRows(_view.Cast<object>().OfType<ScanNode>(), narrowedRows))
             {
                 SetActiveView(
-                    CreateFilteredView(candidate.ToList()),
-                    knownCount: candidate.Count,
-                    knownLargestBytes: candidate.Count == 0 ? 0 : candidate.Max(x => x.SizeBytes));
+                    CreateFilteredView(narrowedRows.ToList()),
+                    knownCount: narrowedRows.Count,
+                    knownLargestBytes: narrowedRows.Count == 0 ? 0 : narrowedRows.Max(x => x.SizeBytes));
             }
             else
             {
-                UpdateMatchCount(candidate.Count);
+                UpdateMatchCount(narrowedRows.Count);
             }
 
             StatusText.Text = "Filtered current matches — verifying index…";
@@ -273,15 +273,15 @@ public partial class MainWindow : Window
 
             // Group missing paths by enabled root. A path under nested roots is listed under each
             // of them, and one outside every enabled root is not removed.
-            var parentsByVerifiedRoot = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
+            var missingPathsByRoot = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (string missingPath in missingPaths)
             {
-                foreach (string verifiedRoot in enabledRoots)
+                foreach (string enabledRoot in enabledRoots)
                 {
                     bool covered;
                     try
                     {
-                        covered = IndexStore.IsSameOrParent(verifiedRoot, missingPath);
+                        covered = IndexStore.IsSameOrParent(enabledRoot, missingPath);
                     }
                     catch
                     {
@@ -291,17 +291,17 @@ public partial class MainWindow : Window
 
                     if (covered)
                     {
-                        if (!parentsByVerifiedRoot.TryGetValue(verifiedRoot, out List<string>? parents))
+                        if (!missingPathsByRoot.TryGetValue(enabledRoot, out List<string>? rootMissingPaths))
                         {
-                            parents = new List<string>();
-                            parentsByVerifiedRoot[verifiedRoot] = parents;
+                            rootMissingPaths = new List<string>();
+                            missingPathsByRoot[enabledRoot] = rootMissingPaths;
                         }
-                        parents.Add(missingPath);
+                        rootMissingPaths.Add(missingPath);
                     }
                 }
             }
 
-            foreach (KeyValuePair<string, List<string>> group in parentsByVerifiedRoot)
+            foreach (KeyValuePair<string, List<string>> group in missingPathsByRoot)
             {
                 // A removal-only delta: nothing is added, and the missing paths are removed.
                 _indexStore.ApplySearchCatalogDelta(
@@ -355,11 +355,12 @@ public partial class MainWindow : Window
         // Do not query roots one at a time. A slow drive must not delay fast
         // roots. Query at most two roots at once; fan-in remains complete at the end.
         using var rootSearchGate = new SemaphoreSlim(2, 2);
-        // Each root runs through ar/lw: its saved catalogue and, where ready, the fast NTFS
-        // catalogue, merged by QuickSearchResultMerge; early fast rows go to onEarlyPathResults.
-        var rootSearch = new ar
+        // Each root runs through AllIndexedSidecarSearch.SearchRootAsync: its saved catalogue and,
+        // where ready, the fast NTFS catalogue, merged by QuickSearchResultMerge; early fast rows
+        // go to onEarlyPathResults.
+        var rootSearch = new AllIndexedSidecarSearch
         {
-            acp = this, query = query, pickSelection = pickSelection, onEarlyPathResults = onEarlyPathResults,
+            window = this, query = query, pickSelection = pickSelection, onEarlyPathResults = onEarlyPathResults,
             maxResults = maxResults, candidateFilter = candidateFilter, cancellationToken = cancellationToken,
             rootSearchGate = rootSearchGate
         };
@@ -370,10 +371,10 @@ public partial class MainWindow : Window
         // Complete only when there is at least one enabled root and every root was Ready and
         // searched.
         onCompleteness?.Invoke(
-            roots.Length > 0 && roots.All(x => x.Item3));
+            roots.Length > 0 && roots.All(x => x.complete));
         // Null means no enabled root had a Ready index, which is not the same as a search with no
         // matches.
-        if (roots.All(root => root.Item2 is null))
+        if (roots.All(root => root.rows is null))
         {
             return null;
         }

@@ -341,11 +341,11 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task<bool> RepairMonitoredIndexAsync(string rootPath)
     {
-        var scope = new bk { aec = this, token = _liveMonitorRepairCts.Token, normalized = IndexStore.TryNormalizePath(rootPath) ?? rootPath };
+        var scope = new LiveMonitorRepairScope { window = this, token = _liveMonitorRepairCts.Token, normalized = IndexStore.TryNormalizePath(rootPath) ?? rootPath };
         if (!_pendingAutomaticIndexRepairs.TryGetValue(scope.normalized, out var reason))
             return false;
 
-        var repair = new bl { aee = scope, folder = _settings.IndexedFolders.FirstOrDefault(scope.aed)!, stopwatch = new Stopwatch(), repairStage = string.Empty };
+        var repair = new IndexRepairProgress { scope = scope, folder = _settings.IndexedFolders.FirstOrDefault(scope.IsMonitoredFolder)!, stopwatch = new Stopwatch(), repairStage = string.Empty };
         if (repair.folder is null)
         {
             _pendingAutomaticIndexRepairs.Remove(scope.normalized);
@@ -368,23 +368,23 @@ public partial class MainWindow : Window
         _liveMonitorRefreshes.Add(scope.normalized);
         repair.stopwatch.Start();
         var redraw = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
-        redraw.Tick += (sender, args) => repair.aeg(sender!, args);
+        redraw.Tick += (sender, args) => repair.RedrawStage(sender!, args);
         redraw.Start();
         try
         {
             repair.folder.LastAutoRecoveryAttemptUtc = DateTime.UtcNow;
             _settingsStore.Save(_settings);
             Volatile.Write(ref repair.scanStage, 1);
-            repair.aef("Checking change journal");
+            repair.ShowStage("Checking change journal");
             var checkpoint = await _refreshHandoff.CaptureBeforeScanAsync(repair.folder.Path, scope.token);
-            // Stage 0: the scan's progress callback draws the text.
+            // scanStage 0: the scan's progress callback draws the text.
             Volatile.Write(ref repair.scanStage, 0);
-            var root = await _scanner.ScanAsync(repair.folder.Path, new Progress<ScanProgress>(repair.aeh), _settings.ExcludedFolders, _settings.ExcludeWindowsRecycleBin, scope.token);
+            var root = await _scanner.ScanAsync(repair.folder.Path, new Progress<ScanProgress>(repair.ShowScanProgress), _settings.ExcludedFolders, _settings.ExcludeWindowsRecycleBin, scope.token);
             Volatile.Write(ref repair.scanStage, 2);
-            repair.aef("Applying rules");
-            var rules = new bm { root = root, aei = repair };
-            await Task.Run(rules.aej, scope.token);
-            repair.aef("Saving repaired index");
+            repair.ShowStage("Applying rules");
+            var ruleRun = new RepairRuleRun { root = root, repair = repair };
+            await Task.Run(ruleRun.ApplyRules, scope.token);
+            repair.ShowStage("Saving repaired index");
             if (!await SaveIndexIfConfiguredAsync(root, scope.token, repair.stopwatch.Elapsed, checkpoint))
             {
                 ShowIndexMaintenanceStatus($"Index repair of {repair.folder.Path} saved nothing: it is no longer an enabled indexed folder.");

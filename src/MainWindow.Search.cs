@@ -11,22 +11,22 @@ public partial class MainWindow : Window
     // debounce (650 ms), so a refresh never lands between two keystrokes of the same query.
     private static readonly TimeSpan LiveSearchTypingGuard = TimeSpan.FromMilliseconds(650);
 
-    /// <summary>The body is the state machine <see cref="cw"/>; this starts it as the compiler would.</summary>
-    [AsyncStateMachine(typeof(cw))]
+    /// <summary>The body is the state machine <see cref="RefreshSearchMatchesStateMachine"/>; this starts it as the compiler would.</summary>
+    [AsyncStateMachine(typeof(RefreshSearchMatchesStateMachine))]
     private Task RefreshSearchMatchesAsync()
     {
-        cw stateMachine = default;
-        stateMachine.aku = this;
-        stateMachine.akt = AsyncTaskMethodBuilder.Create();
-        stateMachine.aks = -1;
-        stateMachine.akt.Start(ref stateMachine);
-        return stateMachine.akt.Task;
+        RefreshSearchMatchesStateMachine stateMachine = default;
+        stateMachine.owner = this;
+        stateMachine.builder = AsyncTaskMethodBuilder.Create();
+        stateMachine.resumePoint = -1;
+        stateMachine.builder.Start(ref stateMachine);
+        return stateMachine.builder.Task;
     }
 
     /// <summary>The query scope of one search run.</summary>
-    private sealed class an
+    private sealed class SearchQueryScope
     {
-        public MainWindow aci = null!;
+        public MainWindow window = null!;
         public string query = string.Empty;
         public SearchQueryMatcher.SearchPickSelection? pickSelection;
         public bool perNameGrouping;
@@ -34,9 +34,9 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The filter scope: the source rows and everything the background filter reads.</summary>
-    private sealed class ao
+    private sealed class SearchFilterScope
     {
-        public an ack = null!;
+        public SearchQueryScope queryScope = null!;
         public IReadOnlyList<ScanNode> source = Array.Empty<ScanNode>();
         public bool usingDirectCatalog;
         public bool allIndexedRootsComplete;
@@ -46,7 +46,7 @@ public partial class MainWindow : Window
         public HashSet<string> liveUpsertPaths = new(StringComparer.OrdinalIgnoreCase);
         public HashSet<string> liveDeletedPrefixes = new(StringComparer.OrdinalIgnoreCase);
 
-        internal void acl(bool complete)
+        internal void SetAllIndexedRootsComplete(bool complete)
         {
             allIndexedRootsComplete = complete;
         }
@@ -55,13 +55,13 @@ public partial class MainWindow : Window
         /// Runs on the thread pool. The secondary filters (size, type, rule-only) read WPF
         /// controls, so they stay on the view built by CreateFilteredView (FilterNode).
         /// </summary>
-        internal List<ScanNode> acm()
+        internal List<ScanNode> Filter()
         {
-            CancellationToken token = ack.cts.Token;
+            CancellationToken token = queryScope.cts.Token;
             // The direct catalogue search already applied pick: and per:name; a second pick over
             // its rows would drop them (the 2nd newest of one row is none).
-            SearchQueryMatcher.SearchPickSelection? pick = usingDirectCatalog ? null : ack.pickSelection;
-            var scope = new aq
+            SearchQueryMatcher.SearchPickSelection? pick = usingDirectCatalog ? null : queryScope.pickSelection;
+            var scope = new FilterAccumulator
             {
                 result = new List<ScanNode>(),
                 perNameCandidates = new Dictionary<string, List<ScanNode>>(StringComparer.OrdinalIgnoreCase)
@@ -105,13 +105,13 @@ public partial class MainWindow : Window
                 return scope.result;
             }
 
-            return ack.perNameGrouping
+            return queryScope.perNameGrouping
                 ? SearchResultPicker.ApplyPerNameSelection(SearchResultPicker.FlattenPerNameCandidates(scope.perNameCandidates), pick)
                 : SearchResultPicker.ApplyFinalSelection(scope.result, pick);
         }
 
         // False once the uncapped-by-pick result is full, which ends the scan.
-        private bool Add(ref aq scope, ScanNode node, SearchQueryMatcher.SearchPickSelection? pick)
+        private bool Add(ref FilterAccumulator scope, ScanNode node, SearchQueryMatcher.SearchPickSelection? pick)
         {
             if (!predicate(node))
             {
@@ -124,7 +124,7 @@ public partial class MainWindow : Window
                 return scope.result.Count < MaxInteractiveSearchResults;
             }
 
-            if (ack.perNameGrouping)
+            if (queryScope.perNameGrouping)
             {
                 SearchResultPicker.AddCandidatePerName(scope.perNameCandidates, node, pick);
             }
@@ -137,16 +137,16 @@ public partial class MainWindow : Window
     }
 
     /// <summary>The preview scope: early fast-index rows shown before the full search ends.</summary>
-    private sealed class ap
+    private sealed class SearchPreviewScope
     {
-        public ao acn = null!;
+        public SearchFilterScope filterScope = null!;
         public Dictionary<string, ScanNode>? pathPreview;
 
         /// <summary>Called on the UI thread with early rows of one root.</summary>
-        internal void aco(IReadOnlyList<ScanNode> rows)
+        internal void ShowEarlyRows(IReadOnlyList<ScanNode> rows)
         {
-            an queryScope = acn.ack;
-            MainWindow window = queryScope.aci;
+            SearchQueryScope queryScope = filterScope.queryScope;
+            MainWindow window = queryScope.window;
             // Only the current, uncancelled search whose text is still in the box may paint.
             if (pathPreview is null
                 || queryScope.cts.IsCancellationRequested
@@ -182,10 +182,10 @@ public partial class MainWindow : Window
         }
     }
 
-    /// <summary>The per-search scope of TrySearchAllIndexedSidecarsAsync; lw searches one root.</summary>
-    private sealed partial class ar
+    /// <summary>The per-search scope of TrySearchAllIndexedSidecarsAsync; SearchRootStateMachine searches one root.</summary>
+    private sealed partial class AllIndexedSidecarSearch
     {
-        public MainWindow acp = null!;
+        public MainWindow window = null!;
         public string query = string.Empty;
         public SearchQueryMatcher.SearchPickSelection? pickSelection;
         public Action<IReadOnlyList<ScanNode>>? onEarlyPathResults;
@@ -195,24 +195,24 @@ public partial class MainWindow : Window
         public SemaphoreSlim rootSearchGate = null!;
 
         /// <summary>FastNtfsIndex calls this on a pool thread; the rows go to the UI thread.</summary>
-        internal void acs(IReadOnlyList<ScanNode> rows)
+        internal void PostEarlyRows(IReadOnlyList<ScanNode> rows)
         {
-            var post = new au { acw = this, rows = rows };
-            acp.Dispatcher.BeginInvoke(new Action(post.acx));
+            var post = new EarlyRowsPost { search = this, rows = rows };
+            window.Dispatcher.BeginInvoke(new Action(post.Deliver));
         }
 
-        /// <summary>Searches one root (state machine <see cref="lw"/>): (index, merged rows, complete).</summary>
-        [AsyncStateMachine(typeof(lw))]
+        /// <summary>Searches one root (state machine <see cref="SearchRootStateMachine"/>): (index, merged rows, complete).</summary>
+        [AsyncStateMachine(typeof(SearchRootStateMachine))]
         internal Task<(int folderIndex, IReadOnlyList<ScanNode>? rows, bool complete)> SearchRootAsync(IndexedFolderSettings folder, int index)
         {
-            lw stateMachine = default;
-            stateMachine.cmr = this;
+            SearchRootStateMachine stateMachine = default;
+            stateMachine.owner = this;
             stateMachine.folder = folder;
             stateMachine.index = index;
-            stateMachine.cmq = AsyncTaskMethodBuilder<(int, IReadOnlyList<ScanNode>, bool)>.Create();
-            stateMachine.cmp = -1;
-            stateMachine.cmq.Start(ref stateMachine);
-            return stateMachine.cmq.Task!;
+            stateMachine.builder = AsyncTaskMethodBuilder<(int, IReadOnlyList<ScanNode>, bool)>.Create();
+            stateMachine.resumePoint = -1;
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task!;
         }
     }
 }

@@ -16,52 +16,48 @@ using FolderSpaceDetective.Services;
 namespace FolderSpaceDetective;
 
 public partial class MainWindow : Window {
-    private sealed class bk {
+    private sealed class LiveMonitorRepairScope {
         public string normalized;
-        public MainWindow aec;
+        public MainWindow window;
         public System.Threading.CancellationToken token;
-        public bk() {
-        }
         /// <summary>
         /// A folder matches only if it is enabled, monitors changes, and its normalized path equals
         /// normalized, ignoring case.
         /// </summary>
-        internal bool aed(FolderSpaceDetective.Models.IndexedFolderSettings x) {
+        internal bool IsMonitoredFolder(FolderSpaceDetective.Models.IndexedFolderSettings x) {
             return x.Enabled && x.MonitorChanges && string.Equals(FolderSpaceDetective.Services.IndexStore.NormalizePath(x.Path), normalized, System.StringComparison.OrdinalIgnoreCase);
         }
     }
 
-    private sealed class bl {
+    private sealed class IndexRepairProgress {
         public string repairStage;
         public FolderSpaceDetective.Models.IndexedFolderSettings folder;
         public System.Diagnostics.Stopwatch stopwatch;
         public int scanStage;
-        public MainWindow.bk aee;
-        public bl() {
-        }
+        public MainWindow.LiveMonitorRepairScope scope;
         /// <summary>
         /// The stage is stored so the timer handler can redraw it with a fresh elapsed time.
         /// StatusText is left alone during a foreground scan or in all-indexed mode.
         /// </summary>
-        internal void aef(string stage) {
+        internal void ShowStage(string stage) {
             repairStage = stage;
-            aee.aec.IndexHealthText.Text = "Index: " + stage + "…";
-            aee.aec.IndexHealthText.ToolTip = $"{folder.Path}: {stage}. Elapsed {FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed)}.";
-            if (!aee.aec._isForegroundScanning && !aee.aec._allIndexedMode) {
-                aee.aec.StatusText.Text = stage + "… elapsed " + FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed);
+            scope.window.IndexHealthText.Text = "Index: " + stage + "…";
+            scope.window.IndexHealthText.ToolTip = $"{folder.Path}: {stage}. Elapsed {FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed)}.";
+            if (!scope.window._isForegroundScanning && !scope.window._allIndexedMode) {
+                scope.window.StatusText.Text = stage + "… elapsed " + FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed);
             }
         }
-        internal void aeg(object sender, System.EventArgs args) {
+        internal void RedrawStage(object sender, System.EventArgs args) {
             // Volatile.Read sees the latest scanStage written from another thread. Redraws stop
             // once the folder leaves _liveMonitorRefreshes.
-            if (aee.aec._liveMonitorRefreshes.Contains(aee.normalized) && System.Threading.Volatile.Read(in scanStage) != 0) {
-                aef(repairStage);
+            if (scope.window._liveMonitorRefreshes.Contains(scope.normalized) && System.Threading.Volatile.Read(in scanStage) != 0) {
+                ShowStage(repairStage);
             }
         }
-        internal void aeh(FolderSpaceDetective.Services.ScanProgress scan) {
+        internal void ShowScanProgress(FolderSpaceDetective.Services.ScanProgress scan) {
             // Progress is ignored after cancellation, while a named stage is shown (scanStage
             // non-zero), or once this folder is no longer being refreshed.
-            if (aee.token.IsCancellationRequested || System.Threading.Volatile.Read(in scanStage) != 0 || !aee.aec._liveMonitorRefreshes.Contains(aee.normalized)) {
+            if (scope.token.IsCancellationRequested || System.Threading.Volatile.Read(in scanStage) != 0 || !scope.window._liveMonitorRefreshes.Contains(scope.normalized)) {
                 return;
             }
             FolderSpaceDetective.Services.IndexRefreshProgressUpdate p = FolderSpaceDetective.Services.IndexRefreshProgressEstimator.Estimate(folder, scan, stopwatch.Elapsed);
@@ -71,30 +67,28 @@ public partial class MainWindow : Window {
             string remainingText = p.EstimatedRemaining is System.TimeSpan remaining
                 ? " • est. " + FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(remaining) + " left"
                 : string.Empty;
-            aee.aec.IndexHealthText.Text = "Index: Repairing…" + percentText;
-            aee.aec.IndexHealthText.ToolTip = $"{folder.Path}: {scan.Files:N0} files, {scan.Folders:N0} folders verified. " + $"Elapsed {FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed)}{remainingText}. Current: {scan.CurrentPath}";
-            if (!aee.aec._isForegroundScanning && !aee.aec._allIndexedMode) {
-                aee.aec.StatusText.Text = $"Verifying index… {scan.Files:N0} files • {scan.Folders:N0} folders • " + $"elapsed {FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed)}{remainingText}";
+            scope.window.IndexHealthText.Text = "Index: Repairing…" + percentText;
+            scope.window.IndexHealthText.ToolTip = $"{folder.Path}: {scan.Files:N0} files, {scan.Folders:N0} folders verified. " + $"Elapsed {FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed)}{remainingText}. Current: {scan.CurrentPath}";
+            if (!scope.window._isForegroundScanning && !scope.window._allIndexedMode) {
+                scope.window.StatusText.Text = $"Verifying index… {scan.Files:N0} files • {scan.Folders:N0} folders • " + $"elapsed {FolderSpaceDetective.Services.IndexRefreshProgressEstimator.FormatDuration(stopwatch.Elapsed)}{remainingText}";
             }
         }
     }
 
-    private sealed class bm {
+    private sealed class RepairRuleRun {
         public FolderSpaceDetective.Models.ScanNode root;
-        public MainWindow.bl aei;
-        public bm() {
-        }
-        internal void aej() {
-            FolderSpaceDetective.Services.RuleMatcher.Apply(root, aei.aee.aec._rules);
+        public MainWindow.IndexRepairProgress repair;
+        internal void ApplyRules() {
+            FolderSpaceDetective.Services.RuleMatcher.Apply(root, repair.scope.window._rules);
         }
     }
 
-    private sealed partial class ar {
+    private sealed partial class AllIndexedSidecarSearch {
         [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-        internal struct lw : System.Runtime.CompilerServices.IAsyncStateMachine {
-            public int cmp;
-            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.ValueTuple<int, System.Collections.Generic.IReadOnlyList<FolderSpaceDetective.Models.ScanNode>, bool>> cmq;
-            public MainWindow.ar cmr;
+        internal struct SearchRootStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
+            public int resumePoint;
+            public System.Runtime.CompilerServices.AsyncTaskMethodBuilder<System.ValueTuple<int, System.Collections.Generic.IReadOnlyList<FolderSpaceDetective.Models.ScanNode>, bool>> builder;
+            public MainWindow.AllIndexedSidecarSearch owner;
             public FolderSpaceDetective.Models.IndexedFolderSettings folder;
             private MainWindow.RootCatalogSearch rootSearch;
             public int index;
@@ -105,10 +99,10 @@ public partial class MainWindow : Window {
             private TaskAwaiter<IReadOnlyList<ScanNode>> pendingRows;
             private TaskAwaiter<IReadOnlyList<ScanNode>[]> pendingAll;
             void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext() {
-                // cmp holds the resume point. -1 means running, 0 means waiting for the root gate,
-                // 1 to 4 mean waiting on a search task, and -2 means finished.
-                int state = cmp;
-                MainWindow.ar search = cmr;
+                // -1 means running, 0 means waiting for the root gate, 1 to 4 mean waiting on a
+                // search task, and -2 means finished.
+                int state = resumePoint;
+                MainWindow.AllIndexedSidecarSearch search = owner;
                 System.ValueTuple<int, IReadOnlyList<ScanNode>, bool> result;
                 try {
                     TaskAwaiter gateAwaiter;
@@ -126,18 +120,17 @@ public partial class MainWindow : Window {
                         // because the gate was never acquired.
                         gateAwaiter = search.rootSearchGate.WaitAsync(search.cancellationToken).GetAwaiter();
                         if (!gateAwaiter.IsCompleted) {
-                            cmp = state = 0;
+                            resumePoint = state = 0;
                             pendingGate = gateAwaiter;
-                            cmq.AwaitUnsafeOnCompleted(ref gateAwaiter, ref this);
+                            builder.AwaitUnsafeOnCompleted(ref gateAwaiter, ref this);
                             return;
                         }
                     } else {
                         gateAwaiter = pendingGate;
                         pendingGate = default;
-                        cmp = state = -1;
+                        resumePoint = state = -1;
                     }
                     gateAwaiter.GetResult();
-                    Stopwatch.StartNew();
                     Resume:
                     try {
                         bool useFastIndex;
@@ -151,14 +144,14 @@ public partial class MainWindow : Window {
                         default:
                             // The fast index is used only without secondary filters or a pick:
                             // selection, and only for name-only, fast-name or path-prefix queries.
-                            useFastIndex = !search.acp.HasSecondaryFilters() && (SearchQueryMatcher.IsNameOnlyQuery(search.query) || SearchQueryMatcher.IsFastNameCandidateQuery(search.query) || SearchQueryMatcher.GetFastPathPrefixes(search.query) != null) && search.pickSelection is null;
+                            useFastIndex = !search.window.HasSecondaryFilters() && (SearchQueryMatcher.IsNameOnlyQuery(search.query) || SearchQueryMatcher.IsFastNameCandidateQuery(search.query) || SearchQueryMatcher.GetFastPathPrefixes(search.query) != null) && search.pickSelection is null;
                             // The saved-catalog search is delayed only when early results have a
                             // receiver, the fast index is ready for this folder and the fast path
                             // is in use. This lets fast rows reach the screen first.
-                            rootSearch.deferSavedPathScan = (search.onEarlyPathResults != null && search.acp._fastNtfsIndex.IsReady(rootSearch.folder.Path)) & useFastIndex;
+                            rootSearch.deferSavedPathScan = (search.onEarlyPathResults != null && search.window._fastNtfsIndex.IsReady(rootSearch.folder.Path)) & useFastIndex;
                             savedTask = rootSearch.SearchSavedCatalogAsync();
                             if (useFastIndex) {
-                                fastTask = search.acp._fastNtfsIndex.SearchAsync(rootSearch.folder.Path, search.query, search.maxResults, search.candidateFilter, search.cancellationToken, search.onEarlyPathResults == null ? null : new Action<IReadOnlyList<ScanNode>>(search.acs));
+                                fastTask = search.window._fastNtfsIndex.SearchAsync(rootSearch.folder.Path, search.query, search.maxResults, search.candidateFilter, search.cancellationToken, search.onEarlyPathResults == null ? null : new Action<IReadOnlyList<ScanNode>>(search.PostEarlyRows));
                             } else {
                                 // A null fast result tells MergeRoot and the completeness check
                                 // that no fast-index rows exist.
@@ -169,16 +162,16 @@ public partial class MainWindow : Window {
                             }
                             rowsAwaiter = fastTask.GetAwaiter();
                             if (!rowsAwaiter.IsCompleted) {
-                                cmp = state = 1;
+                                resumePoint = state = 1;
                                 pendingRows = rowsAwaiter;
-                                cmq.AwaitUnsafeOnCompleted(ref rowsAwaiter, ref this);
+                                builder.AwaitUnsafeOnCompleted(ref rowsAwaiter, ref this);
                                 return;
                             }
                             break;
                         case 1:
                             rowsAwaiter = pendingRows;
                             pendingRows = default;
-                            cmp = state = -1;
+                            resumePoint = state = -1;
                             break;
                         case 2:
                             goto ResumeBoth;
@@ -198,42 +191,42 @@ public partial class MainWindow : Window {
                         if (allAwaiter.IsCompleted) {
                             goto BothDone;
                         }
-                        cmp = state = 2;
+                        resumePoint = state = 2;
                         pendingAll = allAwaiter;
-                        cmq.AwaitUnsafeOnCompleted(ref allAwaiter, ref this);
+                        builder.AwaitUnsafeOnCompleted(ref allAwaiter, ref this);
                         return;
                         ResumeBoth:
                         allAwaiter = pendingAll;
                         pendingAll = default;
-                        cmp = state = -1;
+                        resumePoint = state = -1;
                         BothDone:
                         allAwaiter.GetResult();
                         rowsAwaiter = savedTask.GetAwaiter();
                         if (rowsAwaiter.IsCompleted) {
                             goto SavedDone;
                         }
-                        cmp = state = 3;
+                        resumePoint = state = 3;
                         pendingRows = rowsAwaiter;
-                        cmq.AwaitUnsafeOnCompleted(ref rowsAwaiter, ref this);
+                        builder.AwaitUnsafeOnCompleted(ref rowsAwaiter, ref this);
                         return;
                         ResumeSaved:
                         rowsAwaiter = pendingRows;
                         pendingRows = default;
-                        cmp = state = -1;
+                        resumePoint = state = -1;
                         SavedDone:
                         savedRows = rowsAwaiter.GetResult();
                         rowsAwaiter = fastTask.GetAwaiter();
                         if (rowsAwaiter.IsCompleted) {
                             goto FastDone;
                         }
-                        cmp = state = 4;
+                        resumePoint = state = 4;
                         pendingRows = rowsAwaiter;
-                        cmq.AwaitUnsafeOnCompleted(ref rowsAwaiter, ref this);
+                        builder.AwaitUnsafeOnCompleted(ref rowsAwaiter, ref this);
                         return;
                         ResumeFast:
                         rowsAwaiter = pendingRows;
                         pendingRows = default;
-                        cmp = state = -1;
+                        resumePoint = state = -1;
                         FastDone:
                         fastRows = rowsAwaiter.GetResult();
                         // The merged list is capped at maxResults.
@@ -254,19 +247,19 @@ public partial class MainWindow : Window {
                         }
                     }
                 } catch (Exception exception) {
-                    cmp = -2;
+                    resumePoint = -2;
                     rootSearch = null;
-                    cmq.SetException(exception);
+                    builder.SetException(exception);
                     return;
                 }
                 Done:
-                cmp = -2;
+                resumePoint = -2;
                 rootSearch = null;
-                cmq.SetResult(result);
+                builder.SetResult(result);
             }
             [System.Diagnostics.DebuggerHidden]
             void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) {
-                cmq.SetStateMachine(stateMachine);
+                builder.SetStateMachine(stateMachine);
             }
         }
     }
@@ -274,51 +267,47 @@ public partial class MainWindow : Window {
     private sealed class RootCatalogSearch {
         public FolderSpaceDetective.Models.IndexedFolderSettings folder;
         public bool deferSavedPathScan;
-        public MainWindow.ar search;
-        public RootCatalogSearch() {
-        }
+        public MainWindow.AllIndexedSidecarSearch search;
         internal async Task<IReadOnlyList<ScanNode>> SearchSavedCatalogAsync() {
             if (deferSavedPathScan) {
                 // On cancellation the delay throws, so the catalog search never starts.
                 await Task.Delay(350, search.cancellationToken);
             }
-            return await search.acp._indexStore.SearchCatalogAsync(folder.Path, search.query, search.cancellationToken, search.maxResults, false, search.candidateFilter, null);
+            return await search.window._indexStore.SearchCatalogAsync(folder.Path, search.query, search.cancellationToken, search.maxResults, false, search.candidateFilter, null);
         }
     }
 
-    private sealed class au {
+    private sealed class EarlyRowsPost {
         public IReadOnlyList<ScanNode> rows;
-        public MainWindow.ar acw;
-        public au() {
-        }
-        internal void acx() {
+        public MainWindow.AllIndexedSidecarSearch search;
+        internal void Deliver() {
             // Early rows arriving after cancellation are dropped so a superseded search cannot
             // repaint results.
-            if (!acw.cancellationToken.IsCancellationRequested) {
-                acw.onEarlyPathResults.Invoke(rows);
+            if (!search.cancellationToken.IsCancellationRequested) {
+                search.onEarlyPathResults.Invoke(rows);
             }
         }
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct cw : System.Runtime.CompilerServices.IAsyncStateMachine {
-        public int aks;
-        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder akt;
-        public MainWindow aku;
-        private MainWindow.ap previewScope;
-        private MainWindow.ao filterScope;
-        private MainWindow.an queryScope;
+    private struct RefreshSearchMatchesStateMachine : System.Runtime.CompilerServices.IAsyncStateMachine {
+        public int resumePoint;
+        public System.Runtime.CompilerServices.AsyncTaskMethodBuilder builder;
+        public MainWindow owner;
+        private MainWindow.SearchPreviewScope previewScope;
+        private MainWindow.SearchFilterScope filterScope;
+        private MainWindow.SearchQueryScope queryScope;
         private bool indexUnavailable;
         private int overlayGeneration;
         private TaskAwaiter<IReadOnlyList<ScanNode>> pendingSidecar;
         private TaskAwaiter<List<ScanNode>> pendingFilter;
         void System.Runtime.CompilerServices.IAsyncStateMachine.MoveNext() {
-            int state = aks;
-            MainWindow window = aku;
+            int state = resumePoint;
+            MainWindow window = owner;
             try {
                 if (state != 0 && state != 1) {
-                    queryScope = new MainWindow.an();
-                    queryScope.aci = aku;
+                    queryScope = new MainWindow.SearchQueryScope();
+                    queryScope.window = owner;
                     queryScope.query = window.SearchTextBox.Text;
                     // An empty query restores the base view. All-indexed mode passes zero count
                     // and size, and other modes pass null.
@@ -368,8 +357,8 @@ public partial class MainWindow : Window {
                         goto ResumeFilter;
                     }
 
-                    filterScope = new MainWindow.ao();
-                    filterScope.ack = queryScope;
+                    filterScope = new MainWindow.SearchFilterScope();
+                    filterScope.queryScope = queryScope;
                     filterScope.source = window._viewItems!;
                     filterScope.usingDirectCatalog = false;
                     indexUnavailable = false;
@@ -380,40 +369,40 @@ public partial class MainWindow : Window {
                         goto Filter;
                     }
 
-                    previewScope = new MainWindow.ap();
-                    previewScope.acn = filterScope;
+                    previewScope = new MainWindow.SearchPreviewScope();
+                    previewScope.filterScope = filterScope;
                     // The preview dictionary, case-insensitive by path, exists only for fast-path
                     // query shapes with no filters and no pick:. Otherwise no early-results
                     // callback is passed.
-                    previewScope.pathPreview = ((SearchQueryMatcher.GetFastPathPrefixes(previewScope.acn.ack.query) is not null || SearchQueryMatcher.IsNameOnlyQuery(previewScope.acn.ack.query) || SearchQueryMatcher.IsFastNameCandidateQuery(previewScope.acn.ack.query)) && !window.HasSecondaryFilters() && previewScope.acn.ack.pickSelection is null) ? new Dictionary<string, ScanNode>(StringComparer.OrdinalIgnoreCase) : null;
-                    sidecarAwaiter = window.TrySearchAllIndexedSidecarsAsync(previewScope.acn.ack.query, previewScope.acn.ack.cts.Token, MaxInteractiveSearchResults, previewScope.pathPreview is null ? null : new Action<IReadOnlyList<ScanNode>>(previewScope.aco), new Action<bool>(previewScope.acn.acl)).GetAwaiter();
+                    previewScope.pathPreview = ((SearchQueryMatcher.GetFastPathPrefixes(previewScope.filterScope.queryScope.query) is not null || SearchQueryMatcher.IsNameOnlyQuery(previewScope.filterScope.queryScope.query) || SearchQueryMatcher.IsFastNameCandidateQuery(previewScope.filterScope.queryScope.query)) && !window.HasSecondaryFilters() && previewScope.filterScope.queryScope.pickSelection is null) ? new Dictionary<string, ScanNode>(StringComparer.OrdinalIgnoreCase) : null;
+                    sidecarAwaiter = window.TrySearchAllIndexedSidecarsAsync(previewScope.filterScope.queryScope.query, previewScope.filterScope.queryScope.cts.Token, MaxInteractiveSearchResults, previewScope.pathPreview is null ? null : new Action<IReadOnlyList<ScanNode>>(previewScope.ShowEarlyRows), new Action<bool>(previewScope.filterScope.SetAllIndexedRootsComplete)).GetAwaiter();
                     if (sidecarAwaiter.IsCompleted) {
                         goto SidecarDone;
                     }
 
-                    aks = state = 0;
+                    resumePoint = state = 0;
                     pendingSidecar = sidecarAwaiter;
-                    akt.AwaitUnsafeOnCompleted(ref sidecarAwaiter, ref this);
+                    builder.AwaitUnsafeOnCompleted(ref sidecarAwaiter, ref this);
                     return;
                     ResumeSidecar:
                     sidecarAwaiter = pendingSidecar;
                     pendingSidecar = default;
-                    aks = state = -1;
+                    resumePoint = state = -1;
                     SidecarDone:
                     sidecarRows = sidecarAwaiter.GetResult();
-                    previewScope.acn.usingDirectCatalog = true;
+                    previewScope.filterScope.usingDirectCatalog = true;
                     // A null sidecar result means the index could not be searched. An empty source
                     // is filtered and the unavailable message is shown.
                     if (sidecarRows is null) {
-                        previewScope.acn.source = System.Array.Empty<ScanNode>();
+                        previewScope.filterScope.source = System.Array.Empty<ScanNode>();
                         indexUnavailable = true;
                     } else {
-                        previewScope.acn.source = sidecarRows;
+                        previewScope.filterScope.source = sidecarRows;
                     }
 
                     previewScope = null;
                     Filter:
-                    filterScope.predicate = SearchQueryMatcher.Compile(filterScope.ack.query);
+                    filterScope.predicate = SearchQueryMatcher.Compile(filterScope.queryScope.query);
                     // The overlay generation is captured before filtering. If live changes bump it
                     // meanwhile, the result is dropped below.
                     overlayGeneration = window._liveOverlayGeneration;
@@ -425,26 +414,26 @@ public partial class MainWindow : Window {
                     filterScope.liveDeletedPrefixes = (filterScope.useLegacyUiOverlay ? new HashSet<string>(window._liveIndexDeletedPrefixes, StringComparer.OrdinalIgnoreCase) : new HashSet<string>(StringComparer.OrdinalIgnoreCase));
                     // If the token is cancelled before the filter starts, awaiting throws
                     // OperationCanceledException, which is swallowed below.
-                    filterAwaiter = Task.Run<List<ScanNode>>(new Func<List<ScanNode>>(filterScope.acm), filterScope.ack.cts.Token).GetAwaiter();
+                    filterAwaiter = Task.Run<List<ScanNode>>(new Func<List<ScanNode>>(filterScope.Filter), filterScope.queryScope.cts.Token).GetAwaiter();
                     if (filterAwaiter.IsCompleted) {
                         goto FilterDone;
                     }
 
-                    aks = state = 1;
+                    resumePoint = state = 1;
                     pendingFilter = filterAwaiter;
-                    akt.AwaitUnsafeOnCompleted(ref filterAwaiter, ref this);
+                    builder.AwaitUnsafeOnCompleted(ref filterAwaiter, ref this);
                     return;
                     ResumeFilter:
                     filterAwaiter = pendingFilter;
                     pendingFilter = default;
-                    aks = state = -1;
+                    resumePoint = state = -1;
                     FilterDone:
                     result = filterAwaiter.GetResult();
                     // Stale results are dropped without touching the UI when the search was
                     // cancelled, the source list or live overlay changed, or the box text no
                     // longer matches. The source and overlay checks apply only when filtering
                     // _viewItems.
-                    if (filterScope.ack.cts.IsCancellationRequested || (!filterScope.usingDirectCatalog && filterScope.source != window._viewItems) || (!filterScope.usingDirectCatalog && overlayGeneration != window._liveOverlayGeneration) || !string.Equals(filterScope.ack.query, window.SearchTextBox.Text, StringComparison.Ordinal)) {
+                    if (filterScope.queryScope.cts.IsCancellationRequested || (!filterScope.usingDirectCatalog && filterScope.source != window._viewItems) || (!filterScope.usingDirectCatalog && overlayGeneration != window._liveOverlayGeneration) || !string.Equals(filterScope.queryScope.query, window.SearchTextBox.Text, StringComparison.Ordinal)) {
                         goto Done;
                     }
 
@@ -454,8 +443,8 @@ public partial class MainWindow : Window {
                         // under its cap and no filter, pick or per:name grouping reshaped them. A
                         // count equal to MaxInteractiveSearchResults may be truncated, so it is
                         // not cached.
-                        if (filterScope.allIndexedRootsComplete && noSecondaryFilters && filterScope.ack.pickSelection is null && !filterScope.ack.perNameGrouping && result.Count < MaxInteractiveSearchResults) {
-                            window._completeQuickSearchQuery = filterScope.ack.query;
+                        if (filterScope.allIndexedRootsComplete && noSecondaryFilters && filterScope.queryScope.pickSelection is null && !filterScope.queryScope.perNameGrouping && result.Count < MaxInteractiveSearchResults) {
+                            window._completeQuickSearchQuery = filterScope.queryScope.query;
                             window._completeQuickSearchCandidates = result;
                         } else {
                             window._completeQuickSearchQuery = null;
@@ -477,8 +466,8 @@ public partial class MainWindow : Window {
 
                     if (indexUnavailable) {
                         window.StatusText.Text = "Quick Search index is unavailable or stale. Refresh the index to rebuild it.";
-                    } else if (filterScope.ack.pickSelection is not null) {
-                        window.StatusText.Text = (filterScope.ack.perNameGrouping ? ("Quick Search pick: " + SearchResultPicker.Describe(filterScope.ack.pickSelection) + " per unique name by Modified date.") : ("Quick Search pick: " + SearchResultPicker.Describe(filterScope.ack.pickSelection) + " match by Modified date."));
+                    } else if (filterScope.queryScope.pickSelection is not null) {
+                        window.StatusText.Text = (filterScope.queryScope.perNameGrouping ? ("Quick Search pick: " + SearchResultPicker.Describe(filterScope.queryScope.pickSelection) + " per unique name by Modified date.") : ("Quick Search pick: " + SearchResultPicker.Describe(filterScope.queryScope.pickSelection) + " match by Modified date."));
                     } else if (result.Count >= MaxInteractiveSearchResults) {
                         window.StatusText.Text = $"Showing the first {MaxInteractiveSearchResults:N0} matches — keep typing to narrow the search.";
                     } else if (filterScope.usingDirectCatalog && window._allIndexedSnapshot is null) {
@@ -490,11 +479,11 @@ public partial class MainWindow : Window {
 
                     filterScope = null;
                 } catch (OperationCanceledException) {
-                } catch (Exception ex2) {
+                } catch (Exception ex) {
                     // The failure is reported only when this search is still current and its text
                     // still matches the box, so an old search cannot overwrite a newer status.
                     if (window._searchFilterCts == queryScope.cts && string.Equals(queryScope.query, window.SearchTextBox.Text, StringComparison.Ordinal)) {
-                        window.StatusText.Text = "Search failed safely: " + ex2.Message;
+                        window.StatusText.Text = "Search failed safely: " + ex.Message;
                     }
                 } finally {
                     // Cleanup runs only when the method is not suspended on an await.
@@ -515,26 +504,26 @@ public partial class MainWindow : Window {
                     }
                 }
             } catch (Exception exception) {
-                aks = -2;
+                resumePoint = -2;
                 queryScope = null;
-                akt.SetException(exception);
+                builder.SetException(exception);
                 return;
             }
 
             Done:
-            aks = -2;
+            resumePoint = -2;
             queryScope = null;
-            akt.SetResult();
+            builder.SetResult();
         }
 
         [System.Diagnostics.DebuggerHidden]
         void System.Runtime.CompilerServices.IAsyncStateMachine.SetStateMachine(System.Runtime.CompilerServices.IAsyncStateMachine stateMachine) {
-            akt.SetStateMachine(stateMachine);
+            builder.SetStateMachine(stateMachine);
         }
     }
 
     [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
-    private struct aq {
+    private struct FilterAccumulator {
         public List<ScanNode> result;
         public Dictionary<string, List<ScanNode>> perNameCandidates;
     }

@@ -165,7 +165,7 @@ namespace FolderSpaceDetective
                 return;
             }
 
-            var all = new[]
+            var all = new (string Name, string Shortcut)[]
             {
                 ("Focus folder / path", focusPath), ("Focus Find", focusFind), ("Focus results grid", focusGrid),
                 ("Go up one folder", goUp), ("Cycle View", cycleView), ("Cycle Type", cycleType),
@@ -177,10 +177,10 @@ namespace FolderSpaceDetective
                 all.Add(("Global Search", normalized));
             // Compares normalized strings case-insensitively and reports only the first repeated
             // group, e.g. "Ctrl+F" used by Focus Find and Global Search lists both names.
-            var duplicate = all.GroupBy(x => x.Item2, StringComparer.OrdinalIgnoreCase).FirstOrDefault(x => x.Count() > 1);
+            var duplicate = all.GroupBy(x => x.Shortcut, StringComparer.OrdinalIgnoreCase).FirstOrDefault(x => x.Count() > 1);
             if (duplicate != null)
             {
-                MessageBox.Show(this, $"The shortcut {duplicate.Key} is assigned more than once ({string.Join(", ", duplicate.Select(x => x.Item1))}). Choose a different combination.", "Duplicate shortcut", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, $"The shortcut {duplicate.Key} is assigned more than once ({string.Join(", ", duplicate.Select(x => x.Name))}). Choose a different combination.", "Duplicate shortcut", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
             // Matches exact normalized strings, so "Up" is blocked but "Alt+Up" is not.
@@ -188,12 +188,12 @@ namespace FolderSpaceDetective
             {
                 "F1", "Escape", "Tab", "Shift+Tab", "Up", "Delete", "Shift+Delete"
             };
-            // With no match this yields a default tuple whose Item1 is null; every real entry has
+            // With no match this yields a default tuple whose Name is null; every real entry has
             // a non-empty name.
-            var blocked = all.FirstOrDefault(x => reserved.Contains(x.Item2));
-            if (!string.IsNullOrEmpty(blocked.Item1))
+            var blocked = all.FirstOrDefault(x => reserved.Contains(x.Shortcut));
+            if (!string.IsNullOrEmpty(blocked.Name))
             {
-                MessageBox.Show(this, $"{blocked.Item2} is reserved by Folder Space Detective's navigation/help/cleanup controls. Choose a different shortcut for {blocked.Item1}.", "Reserved shortcut", MessageBoxButton.OK, MessageBoxImage.Warning);
+                MessageBox.Show(this, $"{blocked.Shortcut} is reserved by Folder Space Detective's navigation/help/cleanup controls. Choose a different shortcut for {blocked.Name}.", "Reserved shortcut", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
             }
 

@@ -94,7 +94,7 @@ public sealed class AllIndexedSearchService
                 long ruleSize = 0;
                 long ruleCount = 0;
                 var nodes = new List<ScanNode>(indexedNodes.Count);
-                var add = RuleMatcher.Compile(rules);
+                var matchRule = RuleMatcher.Compile(rules);
                 var effectiveExclusions = exclusions.ToList();
                 if (excludeWindowsRecycleBin)
                     effectiveExclusions.Add(Path.Combine(configuredRoots[0], "$Recycle.Bin"));
@@ -174,7 +174,7 @@ public sealed class AllIndexedSearchService
                         };
                     }
 
-                    node.RuleMatchReason = add(node);
+                    node.RuleMatchReason = matchRule(node);
                     nodes.Add(node);
 
                     if (node.IsDirectory)

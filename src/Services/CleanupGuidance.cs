@@ -1,19 +1,3 @@
-using System.Runtime.CompilerServices;
-using System.Text.Json;
-using System.Text.Json.Nodes;
-using System.Collections.Concurrent;
-using System.Threading.Channels;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using System.IO.Pipes;
-using System.Security.Principal;
-using Microsoft.VisualBasic.FileIO;
-using WinFormsCheckBox = System.Windows.Forms.CheckBox;
-using Microsoft.Win32;
-using FolderSpaceDetective.Models;
-using FolderSpaceDetective.Services;
-
 namespace FolderSpaceDetective.Services;
 
 /// <summary>

@@ -7,8 +7,8 @@ namespace FolderSpaceDetective.Services;
 /// before their target is enumerated. Ordinary archive, offline and system directories remain in the
 /// optimized recursive walk.
 ///
-/// A file reparse point is still a DirInfo/FileInfo entry and is counted once at its link path; see the
-/// README directory-reparse traversal guardrail for the precise product stance.
+/// A file reparse point is still a FileSystemInfo (FileInfo) entry and is counted once at its link
+/// path.
 /// </summary>
 public static class DirectoryTraversalPolicy
 {

@@ -41,8 +41,8 @@ public sealed partial class FastNtfsIndex : IDisposable
             {
                 // Files are named by the upper-case drive letter, for example "C.mft.bin",
                 // "C.mft.delta" and "C.mft.lookup".
-                var safe = char.ToUpperInvariant(r[0]).ToString();
-                return new Volume { Root = r, SnapshotPath = Path.Combine(_directory, safe + ".mft.bin"), JournalPath = Path.Combine(_directory, safe + ".mft.delta"), LookupCachePath = Path.Combine(_directory, safe + ".mft.lookup") };
+                var driveLetter = char.ToUpperInvariant(r[0]).ToString();
+                return new Volume { Root = r, SnapshotPath = Path.Combine(_directory, driveLetter + ".mft.bin"), JournalPath = Path.Combine(_directory, driveLetter + ".mft.delta"), LookupCachePath = Path.Combine(_directory, driveLetter + ".mft.lookup") };
             });
             // Repeated Start calls reuse an existing worker for the volume.
             if (volume.Worker == null)
@@ -163,7 +163,7 @@ public sealed partial class FastNtfsIndex : IDisposable
         var unresolved = new List<ulong>();
         // Parent-chain path rebuild is path-anchored, not substring-scan like name-only search.
         var simplePath = SearchQueryMatcher.GetFastPathPrefixes(query) != null;
-        var regular = await Task.Run(() => simplePath
+        var localResults = await Task.Run(() => simplePath
             ? SearchPathRecordsForQuery(v.Root, root, v.Entries, query, maxResults, filter,
                 cancellationToken, unresolved, v.ResolvedMissingParentPaths, v.PathLookup, v.AncestorAnchors)
             : SearchRecordsForQuery(v.Root, root, v.Entries, query, maxResults, filter,
@@ -171,18 +171,18 @@ public sealed partial class FastNtfsIndex : IDisposable
                 v.PathLookup), cancellationToken).ConfigureAwait(false);
         // Surface name-only hits before optional broker path resolution. Missing-parent unions can be large
         // and must not suppress this immediate feedback (results remain exact; this is presentation latency).
-        if (regular.Count > 0 && !cancellationToken.IsCancellationRequested)
-            onEarlyMatches?.Invoke(regular);
+        if (localResults.Count > 0 && !cancellationToken.IsCancellationRequested)
+            onEarlyMatches?.Invoke(localResults);
         // The broker is called only when the local search found fewer than maxResults and left
         // some ids unresolved.
-        if (regular.Count >= maxResults || unresolved.Count == 0) return regular;
+        if (localResults.Count >= maxResults || unresolved.Count == 0) return localResults;
         // Live parent-chain paths keyed by MFT file ID.
         var paths = await _client.ResolveMftPathsAsync(v.Root, unresolved, cancellationToken).ConfigureAwait(false);
-        if (paths == null || paths.Count == 0) return regular;
+        if (paths == null || paths.Count == 0) return localResults;
         // Local results are keyed first by case-insensitive full path. A broker result with the
         // same path replaces its entry, and the count includes local results.
         var combined = new Dictionary<string, ScanNode>(StringComparer.OrdinalIgnoreCase);
-        foreach (var n in regular) combined[n.FullPath] = n;
+        foreach (var n in localResults) combined[n.FullPath] = n;
         var matcher = SearchQueryMatcher.CompileFlat(query);
         foreach (var r in paths)
         {
@@ -261,7 +261,6 @@ public sealed partial class FastNtfsIndex : IDisposable
             : entries.Keys;
         // Literal name atoms (AND) or inclusive OR groups use a name map instead of materialising every MFT
         // key.
-        n = 0;
         foreach (var id in candidateIds)
         {
             if ((n++ & 2047) == 0) cancellationToken.ThrowIfCancellationRequested();
@@ -548,7 +547,7 @@ public sealed partial class FastNtfsIndex : IDisposable
                             if (deltaReader.ReadInt32() != DeltaMagic) throw new InvalidDataException("Corrupt fast index delta log.");
                             long nextUsn = deltaReader.ReadInt64();
                             int deltaCount = deltaReader.ReadInt32();
-                            if (deltaCount < 0 || deltaCount > 4096) throw new InvalidDataException("Invalid fast index delta checkpoint.");
+                            if (deltaCount < 0 || deltaCount > JournalPageSize) throw new InvalidDataException("Invalid fast index delta checkpoint.");
                             var changes = new List<NtfsIdChange>(deltaCount);
                             for (int i = 0; i < deltaCount; i++)
                                 changes.Add(new NtfsIdChange(deltaReader.ReadUInt64(), deltaReader.ReadUInt64(), deltaReader.ReadString(), deltaReader.ReadBoolean(), deltaReader.ReadBoolean()));
@@ -803,7 +802,7 @@ public sealed partial class FastNtfsIndex : IDisposable
             using var writer = new BinaryWriter(file, Encoding.UTF8, leaveOpen: true);
             // The layout must match the reader in LoadAsync: magic, NextUsn, count, then id,
             // parent id, name, directory flag and deleted flag for each change. The reader rejects
-            // any page with more than 4096 changes.
+            // any page with more than JournalPageSize changes.
             writer.Write(DeltaMagic); writer.Write(update.NextUsn); writer.Write(update.Changes.Count);
             foreach (var change in update.Changes)
             {

@@ -65,7 +65,7 @@ public sealed class FolderPathAutocompleteService
                 }
             }
 
-            return (IReadOnlyList<FolderPathSuggestion>)scored
+            return scored
                 .OrderBy(x => x.Score)
                 .ThenBy(x => x.Suggestion.FullPath, StringComparer.OrdinalIgnoreCase)
                 .Take(limit)

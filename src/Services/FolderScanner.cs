@@ -38,7 +38,7 @@ public sealed class FolderScanner
     {
         private readonly Stopwatch _clock = Stopwatch.StartNew();
         private TimeSpan _nextReport = TimeSpan.Zero;
-        private readonly bool _filter = exclusions.Count > 0 || excludeRecycleBin;
+        private readonly bool _checkExclusions = exclusions.Count > 0 || excludeRecycleBin;
         private long _files;
         private long _folders;
         private long _bytes;
@@ -73,7 +73,7 @@ public sealed class FolderScanner
             foreach (FileSystemInfo entry in entries)
             {
                 string childPath = entry.FullName;
-                if (_filter && PathExclusionService.IsExcluded(childPath, exclusions, excludeRecycleBin))
+                if (_checkExclusions && PathExclusionService.IsExcluded(childPath, exclusions, excludeRecycleBin))
                 {
                     continue;
                 }

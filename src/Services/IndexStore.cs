@@ -108,12 +108,12 @@ public sealed class IndexStore
         {
             try
             {
-                int? index = ReadVersion(IndexPath(key), IndexMagic);
-                int? catalog = File.Exists(CatalogPath(key)) ? ReadVersion(CatalogPath(key), CatalogMagic) : null;
+                int? indexVersion = ReadVersion(IndexPath(key), IndexMagic);
+                int? catalogVersion = File.Exists(CatalogPath(key)) ? ReadVersion(CatalogPath(key), CatalogMagic) : null;
                 return new IndexFile
                 {
-                    State = index is null ? IndexState.Damaged
-                        : index == FormatVersion && catalog == FormatVersion ? IndexState.Ready
+                    State = indexVersion is null ? IndexState.Damaged
+                        : indexVersion == FormatVersion && catalogVersion == FormatVersion ? IndexState.Ready
                         : IndexState.Stale
                 };
             }
@@ -384,7 +384,7 @@ public sealed class IndexStore
 
             // Rows go out as copies, so a caller setting RuleMatchReason leaves the catalogue alone.
             var chosen = perName ? SearchResultPicker.FlattenPerNameCandidates(byName) : result;
-            return (IReadOnlyList<ScanNode>?)chosen
+            return chosen
                 .Select(node =>
                 {
                     var row = Copy(node, deep: false, withChildren: false);
@@ -521,7 +521,7 @@ public sealed class IndexStore
                 }
             }
 
-            return (IndexLoadResult?)null;
+            return null;
         });
     }
 

@@ -24,7 +24,7 @@ public sealed class MftPathPrefixIndex
         var prefix = new Dictionary<string, List<ulong>>(StringComparer.Ordinal);
         var children = new Dictionary<ulong, List<ulong>>();
         var grams = new Dictionary<ushort,List<int>>();
-        var names = new List<ulong>(entries.Count);
+        var nameIds = new List<ulong>(entries.Count);
         // Each slot of the 65536-entry array holds the stamp of the last name that counted that
         // trigram. The stamp is nameOffset + 1, so a fresh array of zeros never matches and each
         // name is listed once per trigram.
@@ -33,7 +33,7 @@ public sealed class MftPathPrefixIndex
         {
             if ((n++ & 8191) == 0)
                 cancellationToken.ThrowIfCancellationRequested();
-            var rec = kvp.Value; int nameOffset = names.Count; names.Add(kvp.Key); int stamp = nameOffset + 1;
+            var rec = kvp.Value; int nameOffset = nameIds.Count; nameIds.Add(kvp.Key); int stamp = nameOffset + 1;
             // Names shorter than three characters produce no trigrams, so NameCandidates can reach
             // them only through changed IDs.
             for (int i = 0; i + 2 < rec.Name.Length; i++)
@@ -43,7 +43,7 @@ public sealed class MftPathPrefixIndex
             // not loop on it.
             if (rec.ParentId != kvp.Key) { if (!children.TryGetValue(rec.ParentId, out var ids)) children[rec.ParentId] = ids = []; ids.Add(kvp.Key); }
         }
-        return new MftPathPrefixIndex(prefix.ToDictionary(p=>p.Key,p=>p.Value.ToArray(),StringComparer.Ordinal), children.ToDictionary(p=>p.Key,p=>p.Value.ToArray()), ancestorAnchors?? new Dictionary<ulong,string>(), grams.ToDictionary(p=>p.Key,p=>p.Value.ToArray()), names.ToArray());
+        return new MftPathPrefixIndex(prefix.ToDictionary(p=>p.Key,p=>p.Value.ToArray(),StringComparer.Ordinal), children.ToDictionary(p=>p.Key,p=>p.Value.ToArray()), ancestorAnchors?? new Dictionary<ulong,string>(), grams.ToDictionary(p=>p.Key,p=>p.Value.ToArray()), nameIds.ToArray());
     }
 
     private static ushort Gram(char a, char b, char c)
@@ -113,15 +113,15 @@ public sealed class MftPathPrefixIndex
             using var reader = new BinaryReader(fs);
             if (reader.ReadInt32() != 0x584C5346 || reader.ReadInt32() != 1 || reader.ReadInt64() != snapshotLength || reader.ReadInt64() != snapshotTicks) return null;
             int idCount = Count(reader, 20_000_000);
-            var names = new ulong[idCount];
-            for (int i = 0; i < idCount; i++) { if ((i & 8191) == 0) token.ThrowIfCancellationRequested(); names[i] = reader.ReadUInt64(); }
+            var nameIds = new ulong[idCount];
+            for (int i = 0; i < idCount; i++) { if ((i & 8191) == 0) token.ThrowIfCancellationRequested(); nameIds[i] = reader.ReadUInt64(); }
             var prefix=new Dictionary<string,ulong[]>(StringComparer.Ordinal); int prefixCount=Count(reader,1_000_000);
             for(int i=0;i<prefixCount;i++) { if ((i & 1023) == 0) token.ThrowIfCancellationRequested(); string key=reader.ReadString(); int c=Count(reader,idCount); var ids=new ulong[c]; for(int j=0;j<c;j++) ids[j]=reader.ReadUInt64(); if(!prefix.TryAdd(key,ids)) throw new InvalidDataException("Duplicate prefix."); }
             var children=new Dictionary<ulong,ulong[]>(); int childCount=Count(reader,idCount);
             for(int i=0;i<childCount;i++) { if ((i & 1023) == 0) token.ThrowIfCancellationRequested(); ulong key=reader.ReadUInt64(); int c=Count(reader,idCount); var ids=new ulong[c]; for(int j=0;j<c;j++) ids[j]=reader.ReadUInt64(); if(!children.TryAdd(key,ids)) throw new InvalidDataException("Duplicate parent."); }
             var grams=new Dictionary<ushort,int[]>(); int gramCount=Count(reader,65536);
             for(int i=0;i<gramCount;i++) { if ((i & 255) == 0) token.ThrowIfCancellationRequested(); ushort gram=reader.ReadUInt16(); int c=Count(reader,idCount); var ids=new int[c]; for(int j=0;j<c;j++){int id=reader.ReadInt32(); if(id<0||id>=idCount)throw new InvalidDataException("Invalid ID offset."); ids[j]=id;} if(!grams.TryAdd(gram,ids)) throw new InvalidDataException("Duplicate trigram."); }
-            var result=new MftPathPrefixIndex(prefix,children,anchors,grams,names); int changes=Count(reader,idCount);
+            var result=new MftPathPrefixIndex(prefix,children,anchors,grams,nameIds); int changes=Count(reader,idCount);
             for(int i=0;i<changes;i++) { if ((i & 8191) == 0) token.ThrowIfCancellationRequested(); result._changedIds[reader.ReadUInt64()]=0; }
             return result;
         }
@@ -194,7 +194,7 @@ public sealed class MftPathPrefixIndex
     {
         if (prefixes.Count == 0) yield break;
         var rarest = prefixes.OrderBy(EstimateCount).First();
-        var candidates = new HashSet<ulong>(); var stack = new Stack<ulong>();
+        var visited = new HashSet<ulong>(); var stack = new Stack<ulong>();
         foreach(var id in _changedIds.Keys) stack.Push(id);
         foreach (var anchor in _ancestorAnchors)
             if (anchor.Value.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
@@ -219,7 +219,7 @@ public sealed class MftPathPrefixIndex
                 cancellationToken.ThrowIfCancellationRequested();
             // Skips IDs already visited, so duplicate seeds and repeated children are yielded at
             // most once.
-            if(!candidates.Add(id))continue;
+            if(!visited.Add(id))continue;
             if(!entries.TryGetValue(id,out var record))
             {
                 // An anchor with no record is walked through without being yielded. Other unknown
